@@ -1,0 +1,12 @@
+using System;
+
+namespace Fclp
+{
+    /// <summary>
+    ///     Excption during parse
+    /// </summary>
+    [Serializable]
+    public class OptionSyntaxException : Exception
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Fclp
+{
+	/// <summary>
+	/// Exception thrown when an option type is not supported
+	/// </summary>
+	[Serializable]
+    public class UnsupportedTypeException : Exception
+    {
+	}
+}
