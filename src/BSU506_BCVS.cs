@@ -1,4 +1,4 @@
-using Converter_Base;
+using cs_converter;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -262,7 +262,7 @@ public static class SimpleTT
 			{
 				MyRecord rec = new MyRecord(ref file.br);
 				// SBLID is 1-based into the template; zero or a value above the count throws.
-				var str = shablon[rec.SBLID - 1];
+				var str = shablon[(int)rec.SBLID - 1];
 				// Days to milliseconds: 0.5 days becomes 43,200,000 ms, i.e. noon.
 				record_time = amks_beg.AddMilliseconds(rec.Time * 86400000.0);
 				// Duration makes the gap absolute, so a record more than 120 days before the part
@@ -310,18 +310,6 @@ public class TT
 			Data_Blocks = new List<TT_Data_Block>();
 		}
 	}
-public enum Type_enum
-    {
-		Беззнаковый = 0,
-		Знаковый = 1,
-		Float =2
-    }
-public enum Show_enum
-{
-	Двоичный = 1,
-	Шестнадцатеричный = 2,
-	Десятичный = 3
-}
 public class TT_Head						
 	{
 		/// <summary>

@@ -1,4 +1,5 @@
 using System;
+using cs_converter;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,6 +1,7 @@
 #region Using directives
 
 using System;
+using cs_converter;
 using System.IO;
 using System.Collections.Generic;
 

@@ -259,7 +259,7 @@ namespace cs_converter
 
         protected void Parse_Array(Template_XML template, System.IO.Stream tt_stream, System.IO.Stream bin_stream, 
             TextWriter tt_csv, bool write_csv_file, TextWriter sign_writer, uint[] arr, 
-            bool write_subparams_to_tt, bool check_time_overflows, bool is_appk, uint appk_mas_num = 0)
+            bool write_subparams_to_tt, bool check_time_overflows, bool is_appk = false, uint appk_mas_num = 0)
         {
             int mas_number = 0;
             // Snapshot taken before the MZBN-400 repacking below rewrites words 3..15 of arr in

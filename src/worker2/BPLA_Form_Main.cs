@@ -159,11 +159,10 @@ namespace worker2
                     Log.Write(string.Format("Запись субпараметров в tt-файл: {0} Запись csv-файла: {1} Запись файла с массивами: {2}",
                                                 write_subpar, write_csv, write_arrays));
 
-                    // The output is always overwritten (append: false), and write_trash is always
-                    // on for this button.
-                    var gdbn = new GROM_MZBN(src_file, digit_file, sign_file, tt_file, append: false, write_trash: true);
-                    // Conversion always runs single-threaded, with aware_ts on.
-                    gdbn.Convert(write_subpar, write_csv, write_arrays, check_time_overflows, aware_ts: true, multithreaded: false);
+                    // The converter always overwrites its output files and runs in this one
+                    // worker thread.
+                    var gdbn = new GROM_MZBN(src_file, digit_file, sign_file, tt_file);
+                    gdbn.Convert(write_subpar, write_csv, write_arrays, check_time_overflows);
                 }
                 catch (Exception ex)
                 {
@@ -270,8 +269,8 @@ namespace worker2
 
                     // The converter class here is the only difference from the *.reg path of
                     // b_start_appk_Click, which opens the same file type.
-                    var gdbn = new GROM_SPNM(src_file, digit_file, sign_file, tt_file, append: false, write_trash: true);
-                    gdbn.Convert(write_subpar, write_csv, write_arrays, check_time_overflows, aware_ts: true, multithreaded: false);
+                    var gdbn = new GROM_SPNM(src_file, digit_file, sign_file, tt_file);
+                    gdbn.Convert(write_subpar, write_csv, write_arrays, check_time_overflows);
                 }
                 catch (Exception ex)
                 {
@@ -371,10 +370,9 @@ namespace worker2
                     Log.Write(string.Format("Запись субпараметров в tt-файл: {0} Запись csv-файла: {1} Запись файла с массивами: {2}",
                                                 write_subpar, write_csv, write_arrays));
 
-                    // write_trash, aware_ts and the single-threaded mode are the same fixed values
-                    // the other buttons pass.
-                    var gikrl = new GROM_IKRL(src_file, digit_file, sign_file, tt_file, append: false, write_trash: true);
-                    gikrl.Convert(write_subpar, write_csv, write_arrays, check_time_overflows, aware_ts: true, multithreaded: false);
+                    // Called the same way as the converters of the other buttons.
+                    var gikrl = new GROM_IKRL(src_file, digit_file, sign_file, tt_file);
+                    gikrl.Convert(write_subpar, write_csv, write_arrays, check_time_overflows);
                 }
                 catch (Exception ex)
                 {
@@ -476,8 +474,8 @@ namespace worker2
                                                 write_subpar, write_csv, write_arrays));
 
                     // The converter class is the only difference from b_start_reg_Click.
-                    var gappk = new GROM_APPK(src_file, digit_file, sign_file, tt_file, append: false, write_trash: true);
-                    gappk.Convert(write_subpar, write_csv, write_arrays, check_time_overflows, aware_ts: true, multithreaded: false);
+                    var gappk = new GROM_APPK(src_file, digit_file, sign_file, tt_file);
+                    gappk.Convert(write_subpar, write_csv, write_arrays, check_time_overflows);
                 }
                 catch (Exception ex)
                 {

@@ -15,7 +15,11 @@ namespace worker2
             // created, so these calls come before the form is constructed.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // The log is started before the window, so that the window's log pane and the log
+            // file get every line, and closed after the window.
+            Log.Init();
             Application.Run(new BPLA_Form_Main());
+            Log.Close();
         }
     }
 }
