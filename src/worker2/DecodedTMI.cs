@@ -2864,10 +2864,10 @@ namespace worker2
 				if (hard > 1) countAll /= hard;
 
 				//Порог нижней
-				long p = (long)(countAll / 100 * 2.5f);
+				long p = (long)(countAll / 100f * 2.5f);
 				if (p == 0) p = 1;
 				//Порог верхней
-				long q = (long)(countAll / 100 * 97.5f);
+				long q = (long)(countAll / 100f * 97.5f);
 				if (q == 0) q = p + 1;
 
 
