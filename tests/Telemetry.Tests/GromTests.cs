@@ -264,4 +264,22 @@ public class GromTests
         Assert.Equal(-1, tfd_pair.Find_Array(7).Get_Number());
         Assert.Equal(34, tfd_pair.Find_Sign_Array(34).Get_Number());
     }
+
+    [Fact]
+    public void Log_ShowsTheRunInTheWindowsWriterAndTheDailyFile()
+    {
+        var dir = Dir(out var tfd, out var erfd);
+        var src = TestFiles.Write(dir, "f.reg", RegFrame(Array34(250, 1, 0, 0, 0)));
+        var pane = new List<string>();
+        Log.Init();
+        Log.Add_Writer(pane.Add);
+        new GROM_SPNM(src, tfd, erfd, Path.Combine(dir, "out.tt")).Convert(true, false, false, true);
+        Log.Close();
+
+        Assert.Contains(pane, l => l.EndsWith(" Всего разобрано кадров: 1"));
+        var file = Path.Combine("./logs", DateTime.Now.ToString("yyyy-MM"), string.Format("log_{0:yyyy-MM-dd}.txt", DateTime.Now));
+        var lines = TestFiles.Lines(file);
+        Assert.Contains(lines, l => l.EndsWith(" Загружено параметров: 4"));
+        Assert.Contains(lines, l => l.Contains("Завершение работы"));
+    }
 }
