@@ -56,8 +56,8 @@ namespace worker2
 
         void OpenSettClick(object sender, EventArgs e)
         {
-            SettingsForm f = new SettingsForm();
-            f.ShowDialog(this);
+            using (SettingsForm f = new SettingsForm())
+                f.ShowDialog(this);
         }
 
         void Button2Click(object sender, EventArgs e)

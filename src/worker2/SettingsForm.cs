@@ -148,8 +148,9 @@ namespace worker2
             {
                 throw new Exception("Размер буфера задан не верно");
             }
-            // Disposing closes the form only after both numbers parsed.
-            Dispose();
+            // The form closes only after both numbers parsed. Close, not Dispose, ends ShowDialog
+            // under Mono too; MainForm disposes the form when ShowDialog returns.
+            Close();
         }
 
         void Button2Click(object sender, System.EventArgs e)
