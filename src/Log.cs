@@ -55,6 +55,7 @@ public static class Log
 
         // Opened in append mode, so restarts on the same day add to the same file.
         _sw = new StreamWriter(date_path, true, Encoding.GetEncoding(1251));
+        _is_initiated = true;
 
         Write("==========================================Начало работы======================================");
 
@@ -84,7 +85,6 @@ public static class Log
         };
 
         _flush_worker.RunWorkerAsync();
-        _is_initiated = true;
     }
 
     /// <summary>

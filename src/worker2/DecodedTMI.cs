@@ -9,7 +9,7 @@ namespace worker2
 {
 	public class DecodedTMI : IDisposable
 	{
-		private readonly TMI_DT_STAT TimeStat = new TMI_DT_STAT("");
+		private TMI_DT_STAT TimeStat = new TMI_DT_STAT("");
 
 		public ulong MaxBSHVinFile;
         public ulong MinBSHVinFile = UInt64.MaxValue;
@@ -300,7 +300,7 @@ namespace worker2
 		{
 			var mfIn = new MyFile(InFileName, FileMode.Open);
 
-			if (mfIn.fs.Length > 24)
+			if (mfIn.fs.Length >= 24)
 			{
 				var mfOut = new MyFile(InFileName + "_", FileMode.Create);
 				while (mfIn.fs.Position < mfIn.fs.Length)
@@ -994,6 +994,9 @@ namespace worker2
 
 		private void WriteToBin(double Time, double Number, double Value)
 		{
+			// Служебные параметры (МПД, РС, ПМ, РМПД) попадают в перечень найденных только здесь
+			if ((Settings.PROT_MODE > 0) & (Settings.PROT_MODE < 4))
+				UsedParams.MyAdd((int)Number);
 			bw.Write(Time);
 			bw.Write(Number);
 			bw.Write(Value);
@@ -2511,6 +2514,22 @@ namespace worker2
 			RSTypeNumCounters = new long[8, 64];
 
 			PMCounters = new long[512];
+
+			NumOfRMPD_1_2InFile = 0;
+			ObjemRMPD_1_2 = 0;
+			RMPD_1_2Counters = new long[64];
+			RMPD_1_2ObjemCounters = new long[64];
+			TimeStat = new TMI_DT_STAT("");
+			UsedParams.Clear();
+
+			// Буферы МПД и РМПД прошлого файла не переходят в новый
+			Len_rs = 0;
+			Ost = 0;
+			mpd_buf_cursor = 0;
+			for (int n = 0; n < 3; n++)
+				ClearRMPD_1_2_DataBuf(n);
+			Array.Clear(rmpd_1_2_Times, 0, rmpd_1_2_Times.Length);
+			rmpd_1_2_FirstRun = true;
 
 			int predNumKadr = 0;
 			bool isFirst = true;

@@ -106,6 +106,9 @@ namespace worker2
 
                 System.Windows.Forms.Application.EnableVisualStyles();
                 System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+                // Under Mono an exception out of a click handler ends the program; the message of a
+                // refused setting is shown instead and the window stays.
+                System.Windows.Forms.Application.ThreadException += (sender, e) => System.Windows.Forms.MessageBox.Show(e.Exception.Message, "worker2");
                 System.Windows.Forms.Application.Run(new MainForm());
             }
             else

@@ -160,7 +160,7 @@ namespace worker2
             Dialog.SelectedPath = TempDir.Text;
             if (Dialog.ShowDialog(this) == DialogResult.OK)
             {
-                TempDir.Text = Dialog.SelectedPath;
+                TempDir.Text = Dialog.SelectedPath + System.IO.Path.DirectorySeparatorChar;
             };
         }
 

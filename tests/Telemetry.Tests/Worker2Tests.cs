@@ -163,6 +163,12 @@ public class Worker2Tests
             "02.01.00 03:46:40,200;101;0.5;Параметр не выдавался;",
             "02.01.00 03:46:41,500;101;0.5;0x0002;",
         }, TestFiles.Lines(Path.Combine(dir, "out.txt")).Select(l => l.Replace(";0,5;", ";0.5;")));
+
+        // A service section (TypeMas 10, NumberMas 10): the PM parameter numbers get a column too.
+        Batch(dir, Telemetry(), 3, out_name: "util.txt", sbl: Sbl + "[Param4]\nNumberMas=10\nTypeMas=10\nName=PMN\nOutputFmt=3\n");
+        var util = TestFiles.Lines(Path.Combine(dir, "util.txt"));
+        Assert.Equal("Время;P5;P6;R3;PMN;", util[0]);
+        Assert.Contains("02.01.00 03:46:40,100;100;Параметр не выдавался;Параметр не выдавался;5;", util);
     }
 
     [Fact]
@@ -182,6 +188,10 @@ public class Worker2Tests
         Assert.Equal(4 * 24, b.Length);
         Assert.Equal(Bshv, (DateTime.FromOADate(BitConverter.ToDouble(b, 0)) - new DateTime(2000, 1, 1)).TotalSeconds, 2);
         Assert.True(File.Exists(Path.Combine(dir, "sorted.bin.shbl")));
+
+        // A file of one record gets BSHV seconds too.
+        Batch(dir, Kdr((PM(Bshv, (5, 3, 1)), true)), 4, time: 2, out_name: "one.bin");
+        Assert.Equal(Bshv + 0.3, BitConverter.ToDouble(File.ReadAllBytes(Path.Combine(dir, "one.bin")), 0), 3);
     }
 
     [Fact]
@@ -191,7 +201,7 @@ public class Worker2Tests
         // Records in two 600-second spans (99600.. and 100200..) of one frame.
         var kdr = Kdr((PM(100198, (5, 0, 1)), true), (PM(100199, (5, 0, 1)), true), (PM(100199, (6, 0, 1)), true),
                       (PM(100201, (5, 0, 1)), true), (PM(100202, (5, 0, 1)), true), (RS(100203, 1, 3, 0, 1), true), (PM(100204, (5, 0, 1)), false));
-        Batch(dir, kdr, 6, out_name: "stat.txt");
+        var tmi = Batch(dir, kdr, 6, out_name: "stat.txt");
         var stat = TestFiles.Lines(Path.Combine(dir, "stat.txt"));
         Assert.Contains("Минимальное время МЦИ в файле(абсолютное):     02.01.00 03:40:00", stat);
         Assert.Contains("Максимальное время МЦИ в файле(абсолютное):    02.01.00 03:50:00", stat);
@@ -199,6 +209,11 @@ public class Worker2Tests
         Assert.Contains("Количество РС №3 :    1", stat);
         Assert.Equal(new[] { "\"РС тип 1 №3\";1;56", "\"ПМ №0\";45;90", "\"ПМ №5\";4;8", "\"ПМ №6\";1;2" }, TestFiles.Lines(Path.Combine(dir, "t_stat.csv")).Skip(1));
         Assert.False(File.Exists(Path.Combine(dir, "t_SHEX.txt")));
+        // A second file through the same DecodedTMI counts its own times only.
+        tmi.KDRFilename = TestFiles.Write(dir, "u.kdr", Kdr((PM(101000, (5, 0, 1)), true)));
+        tmi.OutTXTFileName = Path.Combine(dir, "stat2.txt");
+        tmi.Work();
+        Assert.Contains("Минимальное время МЦИ в файле(абсолютное):     02.01.00 04:00:00", TestFiles.Lines(Path.Combine(dir, "stat2.txt")));
 
         Batch(dir, Telemetry(), 7, out_name: "hex.txt");
         var shex = TestFiles.Lines(Path.Combine(dir, "t_SHEX.txt"));
@@ -256,6 +271,13 @@ public class Worker2Tests
 
         Assert.Equal(Path.Combine(dir, "t.txt"), tmi.OutTXTFileName);
         Assert.Equal(TestFiles.Lines(Path.Combine(dir, "sbl.txt")), TestFiles.Lines(tmi.OutTXTFileName));
+
+        // The window's DecodedTMI then decodes another file with a smaller template, as afresh.
+        tmi.OpenShablon(TestFiles.Write(dir, "p5.sbl", Sbl.Substring(0, Sbl.IndexOf("[Param2]"))), SHABLON_MODE.INI);
+        tmi.KDRFilename = TestFiles.Write(dir, "u.kdr", Kdr((PM(Bshv + 5, (5, 0, 7), (6, 0, 1)), true)));
+        tmi.Work();
+        Assert.Equal(new[] { "02.01.00 03:46:45,000 P5 = 7 Параметр 5" }, Protocol(tmi.OutTXTFileName));
+        Assert.Equal(2, TestFiles.Lines(tmi.OutTXTFileName).Count(l => l.StartsWith("//\t")));
     }
 
     [Fact]
