@@ -994,7 +994,7 @@ namespace worker2
 
 		private void WriteToBin(double Time, double Number, double Value)
 		{
-			// Служебные параметры (МПД, РС, ПМ, РМПД) попадают в перечень найденных только здесь
+			// Каждый записанный параметр, служебные (МПД, РС, ПМ, РМПД) тоже, попадает в перечень найденных здесь
 			if ((Settings.PROT_MODE > 0) & (Settings.PROT_MODE < 4))
 				UsedParams.MyAdd((int)Number);
 			bw.Write(Time);
@@ -1247,11 +1247,6 @@ namespace worker2
 												case 4:
 													rec.CValue = ((rec.CValue / par.par_scale) + par.par_add_value);
 													break;
-											}
-
-											if ((Settings.PROT_MODE > 0) & (Settings.PROT_MODE < 4))
-											{
-												UsedParams.MyAdd(par.Flat_Number);
 											}
 
 											WriteToBin(rec.Time.ToOADate(), rec.FlatNumber, rec.CValue);
@@ -1573,11 +1568,6 @@ namespace worker2
 												break;
 										}
 
-										if ((Settings.PROT_MODE > 0) & (Settings.PROT_MODE < 4))
-										{
-											UsedParams.MyAdd(par.Flat_Number);
-										}
-
 										WriteToBin(rec.Time.ToOADate(), rec.FlatNumber, rec.CValue);
 									}
 
@@ -1838,11 +1828,6 @@ namespace worker2
 											case 4:
 												rec.CValue = ((rec.CValue / par.par_scale) + par.par_add_value);
 												break;
-										}
-
-										if ((Settings.PROT_MODE > 0) & (Settings.PROT_MODE < 4))
-										{
-											UsedParams.MyAdd(par.Flat_Number);
 										}
 
 										WriteToBin(rec.Time.ToOADate(), rec.FlatNumber, rec.CValue);
@@ -2466,11 +2451,6 @@ namespace worker2
 												break;
 										}
 
-										if ((Settings.PROT_MODE > 0) & (Settings.PROT_MODE < 4))
-										{
-											UsedParams.MyAdd(par.Flat_Number);
-										}
-
 										WriteToBin(rec.Time.ToOADate(), rec.FlatNumber, rec.CValue);
 									}
 									isFound = true;
@@ -2523,8 +2503,6 @@ namespace worker2
 			UsedParams.Clear();
 
 			// Буферы МПД и РМПД прошлого файла не переходят в новый
-			Len_rs = 0;
-			Ost = 0;
 			mpd_buf_cursor = 0;
 			for (int n = 0; n < 3; n++)
 				ClearRMPD_1_2_DataBuf(n);
