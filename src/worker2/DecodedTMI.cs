@@ -838,13 +838,17 @@ namespace worker2
             sw.WriteLine(@"                         CТАТИСТИКА");
             sw.WriteLine("****************************************************************************");
            
-            TimeStat.MidBSHVStat = TimeStat.CountAll > 0 ? TimeStat.GetMid(1) : 0;
-            sw.WriteLine(@"Минимальное время МЦИ в файле(абсолютное):     " + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MinBSHVAll)));
-            sw.WriteLine(@"Максимальное время МЦИ в файле(абсолютное):    " + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MaxBSHVAll)));
-            sw.WriteLine(@"Минимальное время МЦИ в файле(статистическое): " +string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MinBSHVStat)));
-            sw.WriteLine(@"Максимальное время МЦИ в файле(статистическое):" + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MaxBSHVStat)));
-            sw.WriteLine(@"Среднее время МЦИ в файле(абсолютное):         " + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MidBSHVAll)));
-            sw.WriteLine(@"Среднее время МЦИ в файле(статистическое):     " + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MidBSHVStat)));
+            // Без единого верного МЦИ времён нет: выводятся только количества
+            if (TimeStat.CountAll > 0)
+            {
+                TimeStat.MidBSHVStat = TimeStat.GetMid(1);
+                sw.WriteLine(@"Минимальное время МЦИ в файле(абсолютное):     " + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MinBSHVAll)));
+                sw.WriteLine(@"Максимальное время МЦИ в файле(абсолютное):    " + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MaxBSHVAll)));
+                sw.WriteLine(@"Минимальное время МЦИ в файле(статистическое): " +string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MinBSHVStat)));
+                sw.WriteLine(@"Максимальное время МЦИ в файле(статистическое):" + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MaxBSHVStat)));
+                sw.WriteLine(@"Среднее время МЦИ в файле(абсолютное):         " + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MidBSHVAll)));
+                sw.WriteLine(@"Среднее время МЦИ в файле(статистическое):     " + string.Format(@"{0:dd.MM.yy HH:mm:ss}", _y2000.AddSeconds(TimeStat.MidBSHVStat)));
+            }
             sw.WriteLine(@"Количество кадров ТМИ в файле:           " + KadrovVFaile);
             sw.WriteLine(@"Количество пакетов МЦИ СУ в файле:       " + (KadrovVFaile * 7));
             sw.WriteLine(@"Количество пакетов МЦИ СУ с неверной ДКС:" + BadDKSMCI);
@@ -961,7 +965,7 @@ namespace worker2
                 {
                     if (MPDCounters[mpdNum] > 0)
                     {
-                        sw.WriteLine("\"МПД №{0}\";{1};{2}", mpdNum, MPDCounters[mpdNum], MPDObjemCounters[mpdNum]);
+                        sw.WriteLine("\"МПД №{0}\";{1};{2}", mpdNum, MPDCounters[mpdNum], MPDObjemCounters[mpdNum] * 2);
                     }
                 }
             }
@@ -973,7 +977,7 @@ namespace worker2
                 {
                     if (RMPD_1_2Counters[RmpdNum] > 0)
                     {
-                        sw.WriteLine("\"РМПД №{0}\";{1};{2}", RmpdNum, RMPD_1_2Counters[RmpdNum], RMPD_1_2ObjemCounters[RmpdNum]);
+                        sw.WriteLine("\"РМПД №{0}\";{1};{2}", RmpdNum, RMPD_1_2Counters[RmpdNum], RMPD_1_2ObjemCounters[RmpdNum] * 2);
                     }
                 }
             }

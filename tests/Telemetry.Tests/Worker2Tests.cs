@@ -214,6 +214,18 @@ public class Worker2Tests
         tmi.OutTXTFileName = Path.Combine(dir, "stat2.txt");
         tmi.Work();
         Assert.Contains("Минимальное время МЦИ в файле(абсолютное):     02.01.00 04:00:00", TestFiles.Lines(Path.Combine(dir, "stat2.txt")));
+        // МПД №33 of 25 words, then №33 of 10 and №34 of 12 in one MCI; РМПД №9 of 10 and 11 words: volumes in bytes.
+        ushort[] Mpd(int num, int len) => new[] { (ushort)(Bshv & 0xFFFF), (ushort)(Bshv >> 16), (ushort)((num << 8) | (len << 2)) }.Concat(new ushort[len]).ToArray();
+        ushort[] Rmpd(int num, int len) => new[] { (ushort)((num << 10) | (len << 4)), (ushort)(Bshv >> 16), (ushort)(Bshv & 0xFFFF) }.Concat(new ushort[len]).ToArray();
+        Batch(dir, Kdr((RS(Bshv, 4, 0, 0, Mpd(33, 25)), true), (RS(Bshv, 4, 0, 0, Mpd(33, 10).Concat(Mpd(34, 12)).ToArray()), true),
+                       (RS(Bshv, 6, 1, 0, new ushort[1].Concat(Rmpd(9, 10)).Concat(Rmpd(9, 11)).ToArray()), true)), 6, out_name: "mpd.txt");
+        Assert.Contains("Объем МПД(байт):                         94", TestFiles.Lines(Path.Combine(dir, "mpd.txt")));
+        Assert.Contains("Объем РМПД(байт):                         42", TestFiles.Lines(Path.Combine(dir, "mpd.txt")));
+        Assert.Equal(new[] { "\"МПД №33\";2;70", "\"МПД №34\";1;24", "\"РМПД №9\";2;42" }, TestFiles.Lines(Path.Combine(dir, "t_stat.csv")).Where(l => l.Contains("МПД")));
+        // An empty recording has no times, only its counts.
+        Batch(dir, new byte[0], 6, out_name: "empty.txt");
+        Assert.Contains("Количество кадров ТМИ в файле:           0", TestFiles.Lines(Path.Combine(dir, "empty.txt")));
+        Assert.DoesNotContain(TestFiles.Lines(Path.Combine(dir, "empty.txt")), l => l.StartsWith("Минимальное"));
 
         Batch(dir, Telemetry(), 7, out_name: "hex.txt");
         var shex = TestFiles.Lines(Path.Combine(dir, "t_SHEX.txt"));
