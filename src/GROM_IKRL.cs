@@ -91,27 +91,7 @@ public class GROM_IKRL : Converter_Base
                     log_file.Close();
                 }
 
-                tt_file.Flush();
-
-                // Заголовок с использованными параметрами пишется в tmp.tt, за ним данные ТТ,
-                // затем tmp.tt заменяет файл ТТ
-                string tmp_file_name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tmp.tt");
-                using (var tmp_file = new FileStream(tmp_file_name, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
-                {
-                    template.Write_Head_Used(tmp_file, _used_heads, _tt_with_comments);
-                    tt_file.Position = 0;
-                    tt_file.CopyTo(tmp_file);
-                    tt_file.Close();
-                    tmp_file.Close();
-                    File.Delete(_tt_file_name);
-                    File.Move(tmp_file_name, _tt_file_name);
-                }
-
-                if (_write_bin_file)
-                {
-                    bin_file.Close();
-                    template.Write_Shbl(_bin_file_name + ".shbl");
-                }
+                Write_Head_And_Close(template, tt_file, bin_file);
             }
         }
     }

@@ -676,5 +676,31 @@ namespace cs_converter
 
             return bytesCopied;
         }
+
+        /// <summary>
+        /// Заголовок с использованными параметрами пишется в tmp.tt рядом с программой, за ним данные ТТ,
+        /// затем tmp.tt заменяет файл ТТ; бинарный файл закрывается, и рядом пишется его шаблон .shbl
+        /// </summary>
+        protected void Write_Head_And_Close(Template_XML template, FileStream tt_file, FileStream bin_file)
+        {
+            tt_file.Flush();
+            string tmp_file_name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tmp.tt");
+            using (var tmp_file = new FileStream(tmp_file_name, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+            {
+                template.Write_Head_Used(tmp_file, _used_heads, _tt_with_comments);
+                tt_file.Position = 0;
+                tt_file.CopyTo(tmp_file);
+                tt_file.Close();
+                tmp_file.Close();
+                File.Delete(_tt_file_name);
+                File.Move(tmp_file_name, _tt_file_name);
+            }
+
+            if (_write_bin_file)
+            {
+                bin_file.Close();
+                template.Write_Shbl(_bin_file_name + ".shbl");
+            }
+        }
     }
 }
