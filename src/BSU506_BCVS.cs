@@ -115,11 +115,11 @@ public class BSU506_BCVS : Converter_Base_MKO
             f_dat.Read(print_data0, 0, print_data0.Length);
             f_dat.Read(print_data1, 0, print_data1.Length);
             f_dat.Read(print_data1, 0, print_data1.Length);
-            // Frames are read in fixed 82-byte records; a short final record still counts as a
-            // frame, with stale bytes left from the previous one.
+            // Frames are read in fixed 82-byte records; a short final record is not a frame.
             while (f_dat.Position < f_dat.Length)
             {
-                f_dat.Read(kadr_data, 0, kadr_data.Length);
+                if (f_dat.Read(kadr_data, 0, kadr_data.Length) < kadr_data.Length)
+                    break;
                 all_count++;
 
                 Storage_Kadr kadr = new Storage_Kadr(kadr_data);
@@ -316,7 +316,7 @@ public class BSU506_BCVS : Converter_Base_MKO
         List<string> csv_sb = new List<string>();
         List<string> sign_sb = new List<string>();
 
-        Boolean pass_next_word = false;
+        XML_Var pass_var = null;
         for (int iter = 0; iter < data.Length; iter++)
         {
             // Найденные вхождения для данного слова
@@ -333,11 +333,11 @@ public class BSU506_BCVS : Converter_Base_MKO
                 {
                     _used_heads.Add(curr);
                 }
-                // The previous word already supplied this variable's low part, so this word is
-                // consumed without output.
-                if (pass_next_word)
+                // The previous word already supplied this variable's low part, so its entry in this
+                // word is consumed without output.
+                if (curr == pass_var)
                 {
-                    pass_next_word = false;
+                    pass_var = null;
                     continue;
                 }
                 // Example: Qntt = 4, Beg = 3 gives mask 0xF over bits 3..6, then the field is
@@ -355,7 +355,7 @@ public class BSU506_BCVS : Converter_Base_MKO
                     {
                         two = (UInt32)Math.Pow(2, p.Qntt);
                         res_val = res_val | ((((UInt32)data[iter + 1]) >> p.Beg) & (two - 1));
-                        pass_next_word = true;
+                        pass_var = curr;
                     }
                 }
                 #region Вывод параметра
@@ -410,7 +410,7 @@ public class BSU506_BCVS : Converter_Base_MKO
                                 tt_rec.data[size_iter] = (Byte)((b_Var >> (8 * size_iter)) & 0x000000FF);
                             }
 
-                            tt_rec.value = b_Var * curr.Coeff;
+                            tt_rec.value = b_Var;
                             tt_data.Add(tt_rec);
                         }
                         if (write_csv_file == true)
@@ -459,7 +459,7 @@ public class BSU506_BCVS : Converter_Base_MKO
                             {
                                 tt_rec.data[size_iter] = (Byte)((bs_Var >> (8 * size_iter)) & 0x000000FF);
                             }
-                            tt_rec.value = bs_Var * curr.Coeff;
+                            tt_rec.value = bs_Var;
                             tt_data.Add(tt_rec);
                         }
                         string val_name;

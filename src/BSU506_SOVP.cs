@@ -100,11 +100,12 @@ public class BSU506_SOVP : Converter_Base_MKO
 				src_stream.Read(head_buffer, 0, head_buffer.Length);
 				src_stream.Read(body_buffer, 0, body_buffer.Length);
 				src_stream.Read(body_buffer, 0, body_buffer.Length);
-				// If the remaining length is not a multiple of 82, the last Read fills only part
-				// of the buffer, and the rest keeps bytes from the previous record.
+				// If the remaining length is not a multiple of 82, the short last record is not
+				// decoded.
 				while (src_stream.Position < src_stream.Length)
 				{
-					src_stream.Read(buffer, 0, buffer.Length);
+					if (src_stream.Read(buffer, 0, buffer.Length) < buffer.Length)
+						break;
 					cnt++;
 					var kadr = new Storage_Kadr(buffer);
 					if (_is_amk_tmi)
@@ -269,10 +270,10 @@ public class BSU506_SOVP : Converter_Base_MKO
 					}
 				}//if _only_bin_file
 
-				// bin_stream is flushed here but never closed or disposed in this method.
 				if (_write_bin_file)
 				{
 					bin_stream.Flush();
+					bin_stream.Close();
 					t.Write_Shbl(_bin_file_name + ".shbl");
 				}
 			}//using sign_writer
@@ -319,7 +320,7 @@ public class BSU506_SOVP : Converter_Base_MKO
 		List<string> _csv_data = new List<string>();
 		List<string> _sign_txt_data = new List<string>();
 
-		bool skip_next_word = false;
+		XML_Var skip_var = null;
 		// Every template variable mapped to word i is recorded in _used_heads, even when its value
 		// is skipped as the continuation of a two-word value.
 		for (int i = 0; i < data.Length; i++)
@@ -333,9 +334,9 @@ public class BSU506_SOVP : Converter_Base_MKO
 				if (!_used_heads.Contains(var))
 					_used_heads.Add(var);
 
-				if (skip_next_word)
+				if (var == skip_var)
 				{
-					skip_next_word = false;
+					skip_var = null;
 					continue;
 				}
 
@@ -349,12 +350,12 @@ public class BSU506_SOVP : Converter_Base_MKO
 				foreach (var _array_word_next in array_word_next)
 				{
 					// If the same variable continues into the next word, its bits are merged in
-					// here and the next word is skipped for the following reference.
+					// here and its reference in the next word is skipped.
 					if (var == _array_word_next.Var)
 					{
 						uint mask1 = (uint)Math.Pow(2, _array_word_next.Qntt);
 						value0 |= (((uint)data[i + 1] >> _array_word_next.Beg) & (mask1 - 1)) << _array_word_next.Var_beg;
-						skip_next_word = true;
+						skip_var = var;
 					}
 				}
 
@@ -404,9 +405,8 @@ public class BSU506_SOVP : Converter_Base_MKO
 							_bin.data = new byte[bytes_size_];
 							for (int ibin = 0; ibin < bytes_size_; ibin++)
 								_bin.data[ibin] = (byte)((value >> (ibin * 8)) & 0xFF);
-							// A bit subparameter always gets a single byte holding 0 or 1, yet its
-							// value is still scaled by the parent's Coeff.
-							_bin.value = value * var.Coeff;
+							// A bit subparameter always gets a single byte holding 0 or 1.
+							_bin.value = value;
 							_bin_data.Add(_bin);
 						}
 
@@ -441,7 +441,7 @@ public class BSU506_SOVP : Converter_Base_MKO
 							_bin.data = new byte[bytes_size_];
 							for (int ibin = 0; ibin < bytes_size_; ibin++)
 								_bin.data[ibin] = (byte)((value >> (ibin * 8)) & 0xFF);
-							_bin.value = value * var.Coeff;
+							_bin.value = value;
 							_bin_data.Add(_bin);
 						}
 

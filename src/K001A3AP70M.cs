@@ -88,7 +88,7 @@ public class K001A3AP70M : Converter_Base
         // Bits 13..30 of the second word form an 18-bit tick counter; line 220 scales it by 0.0512
         // to get the frame time, so 10000 ticks give 512.0.
         uint            tacs = (arr[1] & 0x7FFF_E000 /*0b_0111_1111_1111_1111_1110_0000_0000_0000*/) >> 13;
-        bool            skip = false;
+        XML_Var         skip = null;
         Data            d;
         List<Data>      all_data = new List<Data>();
         List<string>    csv_temp_data = new List<string>();
@@ -100,10 +100,10 @@ public class K001A3AP70M : Converter_Base
                 if (!_used_heads.Contains(var)) {
                     _used_heads.Add(var);
                 }
-                // The flag was set when the previous field took in its continuation from the next
-                // word. It drops exactly one entry, the first one of the next word's list.
-                if (skip) {
-                    skip = false;
+                // The variable was set when the previous field took in its continuation from the
+                // next word. Its entry in this word's list is dropped once.
+                if (var == skip) {
+                    skip = null;
                     continue;
                 }
 
@@ -120,13 +120,13 @@ public class K001A3AP70M : Converter_Base
 
                 // This reads the template for word i + 1, so for i = 15 it reaches a seventeenth
                 // entry of the array. A part of the same variable in the next word is ORed into
-                // the low bits, and skip then makes the loop pass over the next field entry.
+                // the low bits, and skip then makes the loop pass over its entry in the next word.
                 List<XML_Array_Word> awl1 = xa [i + 1];
                 foreach (XML_Array_Word aw1 in awl1) {
                     if (aw.Var == aw1.Var) {
                         mask        = (uint)(Math.Pow(2.0, aw1.Qntt) - 1.0);
                         value      |= arr [i + 1] >> aw1.Beg & mask;
-                        skip        = true;
+                        skip        = var;
                     }
                 }
 
@@ -143,9 +143,9 @@ public class K001A3AP70M : Converter_Base
                     d.data [a] = (byte)(value >> 8 * a & 0xFF);
                 }
 
-                // The scaled value is the raw unsigned value times Coeff. A sign-extended value is
-                // therefore still multiplied as a large unsigned number.
-                d.value = value * var.Coeff;
+                // The scaled value is the raw value times Coeff, a sign-extended one taken as
+                // negative.
+                d.value = (var.Type == "signed" ? (int)value : (double)value) * var.Coeff;
                 all_data.Add(d);
 
                 if (write_csv_file) {
@@ -173,7 +173,7 @@ public class K001A3AP70M : Converter_Base
                                 d.data [a] = (byte)(b >> 8 * a & 0xFF);
                             }
 
-                            d.value = b * var.Coeff;
+                            d.value = b;
                             all_data.Add(d);
                         }
 
@@ -214,7 +214,7 @@ public class K001A3AP70M : Converter_Base
                                 d.data [a] = (byte)(b >> 8 * a & 0xFF);
                             }
 
-                            d.value = b * var.Coeff;
+                            d.value = b;
                             all_data.Add(d);
                         }
 
@@ -295,7 +295,7 @@ public class K001A3AP70M : Converter_Base
         bool found = false;
 
         while (!found) {
-            if (rdr.BaseStream.Position < rdr.BaseStream.Length) {
+            if (rdr.BaseStream.Length - rdr.BaseStream.Position >= sizeof(uint)) {
                 uint temp = rdr.ReadUInt32();
 
                 bool temp_32_mark = (temp & 0x0000_00FFu /*0b_0000_0000_0000_0000_0000_0000_1111_1111U*/) == 0b_0101_0111U;
@@ -346,6 +346,7 @@ public class K001A3AP70M : Converter_Base
     )
     {
         _decoded_kadrs  = 0;
+        bad_words       = 0;
         _write_bin_file = write_bin_file;
 
         Template_XML    tmpl;
@@ -391,7 +392,7 @@ public class K001A3AP70M : Converter_Base
                             // A call can return Result false without having reached the end of the
                             // stream, as happens after a resync. The loop just reads again from
                             // the current position.
-                            while (rdr.BaseStream.Position < rdr.BaseStream.Length) {
+                            while (rdr.BaseStream.Length - rdr.BaseStream.Position >= sizeof(uint)) {
 
                                 ReadResult     rr = ReadKadr(rdr);
                                 if (rr.Result) {

@@ -83,7 +83,7 @@ public class K001A3SPP : Converter_Base
         // Bits 8..29 of word 1 hold the time in units of 0.01 s, e.g. 1500 becomes 15.00 s.
         UInt32 time = (arr[1] & 0x3FFFFF00) >> 8;
 
-        bool doubling = false;
+        XML_Var doubling = null;
         List<Data> Data = new List<Data>();
         List<String> Data_str = new List<String>();
         List<string> Log_ = new List<string>();
@@ -102,10 +102,9 @@ public class K001A3SPP : Converter_Base
                         _used_heads.Add(p);
                     }
                     // A variable that spans two words is fully built while the first word is
-                    // handled, so the first field in the next word is skipped. This assumes the
-                    // continuation is the first field listed for that word.
-                    if (doubling)
-                    { doubling = false; continue; }
+                    // handled, so its field in the next word is skipped.
+                    if (p == doubling)
+                    { doubling = null; continue; }
 
 
                     // The field is cut out with a mask of Qntt ones, e.g. Qntt = 12 gives 0xFFF,
@@ -143,7 +142,7 @@ public class K001A3SPP : Converter_Base
                         {
                             m = (UInt32)(Math.Pow(2, w2.Qntt) - 1);
                             val = val | ((arr[i + 1] >> w2.Beg) & m);
-                            doubling = true;
+                            doubling = p;
                         }
                     }
 
@@ -156,9 +155,8 @@ public class K001A3SPP : Converter_Base
                     {
                         data.data[ii] = (byte)((val >> (ii * 8)) & 0xff);
                     }
-                    // The scaled value uses val as unsigned, so a sign-extended negative shows up
-                    // as a large positive number.
-                    data.value = val * p.Coeff;
+                    // The scaled value takes a sign-extended val as negative.
+                    data.value = (p.Type == "signed" ? (int)val : (double)val) * p.Coeff;
                     Data.Add(data);
                     if (write_csv_file)
                     {
@@ -189,7 +187,7 @@ public class K001A3SPP : Converter_Base
                                 {
                                     data.data[ii] = (byte)((v >> (ii * 8)) & 0xff);
                                 }
-                                data.value = v * p.Coeff;
+                                data.value = v;
                                 Data.Add(data);
                             }
                             if (write_csv_file)
@@ -232,7 +230,7 @@ public class K001A3SPP : Converter_Base
                                 {
                                     data.data[ii] = (byte)((v >> (ii * 8)) & 0xff);
                                 }
-                                data.value = v * p.Coeff;
+                                data.value = v;
                                 Data.Add(data);
                             }
                             string r;
@@ -311,7 +309,7 @@ public class K001A3SPP : Converter_Base
         bool exit = false;
         while( !exit )
         {
-                if (rdr.BaseStream.Position < rdr.BaseStream.Length)
+                if (rdr.BaseStream.Length - rdr.BaseStream.Position >= 4)
                 {
                     UInt32 ccc = rdr.ReadUInt32();
                     bool map = (( ccc & 0xff) == 0x57) ? true : false;
@@ -353,7 +351,7 @@ public class K001A3SPP : Converter_Base
                 else
                 {
                     // End of file with fewer than 16 words leaves Result false, so the trailing
-                    // partial array is dropped.
+                    // partial array is dropped, as are the last bytes short of a word.
                     exit = true;
                 }
         }
@@ -370,6 +368,7 @@ public class K001A3SPP : Converter_Base
     public override void Convert(bool write_subparams_to_tt, bool write_csv_file, bool write_arrays_file, bool check_time_overflows, bool write_bin_file = true, bool only_bin_file = false)
     {
         _decoded_kadrs = 0;
+        bad_words = 0;
         _write_bin_file = write_bin_file;
         Template_XML template;
         try
@@ -412,7 +411,7 @@ public class K001A3SPP : Converter_Base
 
                         Log.Write("Начало обработки");
                         int cnt_arrays = 0;
-                        while (reader.BaseStream.Position < reader.BaseStream.Length)
+                        while (reader.BaseStream.Length - reader.BaseStream.Position >= 4)
                         {
                             ReadResult rslt = ReadKadr(reader);
                             if (rslt.Result == true)

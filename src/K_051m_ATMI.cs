@@ -74,9 +74,9 @@ public class K_051m_ATMI : Converter_Base
                 long l = src.Length;
                 while (src.Position < l)
                 {
-                    // The return value of Read is not checked, so a short final block leaves stale
-                    // bytes from the previous frame in the tail of kadr_data.
-                    src.Read(kadr_data, 0, ATMI_Size);
+                    // A short final block is not a frame.
+                    if (src.Read(kadr_data, 0, ATMI_Size) < ATMI_Size)
+                        break;
                     ATMI_Kadr kadr = new ATMI_Kadr(kadr_data);
                     cnt_kadrs++;
                     ParseKadr(template, tt_stream, bin_stream, tt_stream_csv, write_csv_file, kadr);
@@ -177,8 +177,8 @@ public class K_051m_ATMI : Converter_Base
             int param_value = kadr.Params[ip];
             // The raw word is scaled by 0.0001 and then by the template coefficient, e.g. 12345
             // with Coeff 2 gives 1.2345 * 2 = 2.469.
-            double param_value_d = param_value * 0.0001f;
-            double param_value_res = (float)(param_value_d * template_param.Coeff);
+            double param_value_d = param_value * 0.0001;
+            double param_value_res = param_value_d * template_param.Coeff;
             Data d = new Data();
             d.ID = template_param.ID;
             int s = template_param.TT_Size / 8;

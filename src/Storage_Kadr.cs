@@ -133,10 +133,9 @@ public class Storage_Kadr
     public TimeSpan KadrTime {
         get
         {
-            // A tick is 100 ns, so MessTime_Mks = 1000 adds 10 ticks (1 µs). Integer division
-            // drops any remainder below 100.
+            // A tick is 100 ns, so a microsecond is 10 ticks: MessTime_Mks = 500000 adds 0.5 s.
             return TimeSpan.FromSeconds(MessTime_Sec) +
-                TimeSpan.FromTicks(MessTime_Mks / 100);
+                TimeSpan.FromTicks(MessTime_Mks * 10L);
         } 
     }
 

@@ -104,10 +104,10 @@ public class Converter_Base_MKO : Converter_Base
             var file_len = stream_src.Length;
             while (stream_src.Position < file_len)
             {
-                // The loop runs while Position is below Length. A trailing partial record is still
-                // read into buff_rec, and the bytes left over from the previous record stay in the
-                // buffer tail.
-                stream_src.Read(buff_rec, 0, buff_rec.Length);
+                // The loop runs while Position is below Length. A trailing partial record is not
+                // decoded.
+                if (stream_src.Read(buff_rec, 0, buff_rec.Length) < buff_rec.Length)
+                    break;
                 kadrs_count++;
 
                 var kadr = new Storage_Kadr(buff_rec);
@@ -310,7 +310,7 @@ public class Converter_Base_MKO : Converter_Base
 
         _decoded_kadrs++;
 
-        bool skip = false;
+        XML_Var skip = null;
         Data buff_rec = null;
 
         var data_list = new List<Data>();
@@ -328,9 +328,9 @@ public class Converter_Base_MKO : Converter_Base
 
                 // Set when the previous entry already absorbed this one's bits from the following
                 // word.
-                if (skip)
+                if (var == skip)
                 {
-                    skip = false;
+                    skip = null;
                     continue;
                 }
 
@@ -341,9 +341,8 @@ public class Converter_Base_MKO : Converter_Base
                 UInt32 word_val = (((UInt32)com_data[i] >> arr_word.Beg) & (and_val - 1)) << arr_word.Var_beg;
 
                 // A parameter whose bits continue into the next word has an entry for the same Var
-                // there. That part is OR-ed into word_val here. skip then makes the next processed
-                // entry be passed over, so the continuation is not written a second time as its
-                // own record.
+                // there. That part is OR-ed into word_val here. skip then makes that entry be
+                // passed over, so the continuation is not written a second time as its own record.
                 var next_arr_word_list = array[i + 1];
                 foreach (var next_arr_word in next_arr_word_list)
                 {
@@ -352,7 +351,7 @@ public class Converter_Base_MKO : Converter_Base
                         and_val = (UInt32)Math.Pow(2, next_arr_word.Qntt);
                         word_val |= (((UInt32)com_data[i + 1] >> next_arr_word.Beg) & (and_val - 1)) << next_arr_word.Var_beg;
 
-                        skip = true;
+                        skip = var;
                     }
                 }
 
@@ -392,7 +391,7 @@ public class Converter_Base_MKO : Converter_Base
                             buff_rec.data = new byte[byte_cnt_bit];
                             for (int j = 0; j < byte_cnt_bit; j++)
                                 buff_rec.data[j] = (byte)((bit_val >> (8 * j)) & 0xFF);
-                            buff_rec.value = bit_val * var.Coeff;
+                            buff_rec.value = bit_val;
                             data_list.Add(buff_rec);
                         }
 
@@ -433,7 +432,7 @@ public class Converter_Base_MKO : Converter_Base
                             buff_rec.data = new byte[byte_cnt_bitset];
                             for (int j = 0; j < byte_cnt_bitset; j++)
                                 buff_rec.data[j] = (byte)((bitset_val >> (8 * j)) & 0xFF);
-                            buff_rec.value = bitset_val * var.Coeff;
+                            buff_rec.value = bitset_val;
                             data_list.Add(buff_rec);
                         }
 
@@ -683,7 +682,7 @@ public class BSU506_BINS : Converter_Base_MKO
 
         _decoded_kadrs++;
 
-        bool skip = false;
+        XML_Var skip = null;
         Data buff_rec = null;
 
         var data_list = new List<Data>();
@@ -781,9 +780,9 @@ public class BSU506_BINS : Converter_Base_MKO
                 if (!_used_heads.Contains(var))
                     _used_heads.Add(var);
 
-                if (skip)
+                if (var == skip)
                 {
-                    skip = false;
+                    skip = null;
                     continue;
                 }
 
@@ -798,7 +797,7 @@ public class BSU506_BINS : Converter_Base_MKO
                         and_val = (UInt32)Math.Pow(2, next_arr_word.Qntt);
                         word_val |= (((UInt32)com_data[i + 1] >> next_arr_word.Beg) & (and_val - 1)) << next_arr_word.Var_beg;
 
-                        skip = true;
+                        skip = var;
                     }
                 }
 
@@ -836,7 +835,7 @@ public class BSU506_BINS : Converter_Base_MKO
                             buff_rec.data = new byte[byte_cnt_bit];
                             for (int j = 0; j < byte_cnt_bit; j++)
                                 buff_rec.data[j] = (byte)((bit_val >> (8 * j)) & 0xFF);
-                            buff_rec.value = bit_val * var.Coeff;
+                            buff_rec.value = bit_val;
                             data_list.Add(buff_rec);
                         }
 
@@ -872,7 +871,7 @@ public class BSU506_BINS : Converter_Base_MKO
                             buff_rec.data = new byte[byte_cnt_bitset];
                             for (int j = 0; j < byte_cnt_bitset; j++)
                                 buff_rec.data[j] = (byte)((bitset_val >> (8 * j)) & 0xFF);
-                            buff_rec.value = bitset_val * var.Coeff;
+                            buff_rec.value = bitset_val;
                             data_list.Add(buff_rec);
                         }
 

@@ -125,16 +125,20 @@ public class ConverterTests
     public void Bcvs_ArrayNumberFromTheFirstDataWord()
     {
         var dir = TestFiles.NewDir();
-        var tfd = TestFiles.Tfd(dir, MkoVars, (5, new[] { (1, "B", 0, 8, 8), (2, "B", 8, 8, 0), (3, "F", 0, 16, 0) }));
+        // B is split over words 1 and 2, and word 1 also carries A.
+        var tfd = TestFiles.Tfd(dir, MkoVars, (5, new[] { (1, "B", 0, 8, 8), (1, "A", 8, 8, 0), (2, "B", 8, 8, 0), (3, "F", 0, 16, 0) }));
         var erfd = TestFiles.Erfd(dir, "<Var origName=\"F\"><Bitset name=\"Режим\" start=\"0\" len=\"2\" show=\"dec\"><State name=\"Авто\" val=\"2\"/></Bitset></Var>");
-        var src = Dat(dir, Mko(7, 25, 1, 3, Sum5555(0x0045, 0x00FF, 0x8000, 2)), Mko(8, 25, 1, 9, Sum5555(0x0005, 1, 1, 1)));
+        var first = Mko(7, 25, 1, 3, Sum5555(0x0045, 0x12FF, 0x8000, 2));
+        BitConverter.GetBytes(500000u).CopyTo(first, 4);                 // and half a second in microseconds
+        var src = Dat(dir, first, Mko(8, 25, 1, 9, Sum5555(0x0005, 1, 1, 1)));
         var tt = Path.Combine(dir, "out.tt");
 
         new BSU506_BCVS(src, tfd, erfd, tt).Convert(true, true, true, false);
 
         var csv = Path.Combine(dir, "out.csv");
-        Assert.Equal(new[] { "7=-12.8" }, Rows(csv, "B").Select(r => r.Replace(',', '.')));
-        Assert.Equal(new[] { "7=2" }, Rows(csv, "Режим"));
+        Assert.Equal(new[] { "7.5=-12.8" }, Rows(csv, "B").Select(r => r.Replace(',', '.')));
+        Assert.Equal(new[] { "7.5=18" }, Rows(csv, "A").Select(r => r.Replace(',', '.')));
+        Assert.Equal(new[] { "7.5=2" }, Rows(csv, "Режим").Select(r => r.Replace(',', '.')));
         Assert.Contains(TestFiles.Lines(Path.Combine(dir, "out.log")), l => l.EndsWith("F/0-1 = 2 - (0x0002) Режим - Авто"));
         Assert.Single(TestFiles.Lines(Path.Combine(dir, "out.decode_log")));
         Assert.Contains("B", TestFiles.ReadTT(tt).names.Values);
@@ -144,9 +148,11 @@ public class ConverterTests
     public void Sovp_CountsInterruptBitsAndLogsValueChanges()
     {
         var dir = TestFiles.NewDir();
-        var tfd = TestFiles.Tfd(dir, MkoVars, (0xA109, new[] { (3, "A", 0, 16, 0), (15, "F", 0, 16, 0) }));
+        // B is split over words 1 and 2, and word 1 also carries C.
+        var vars = MkoVars.Concat(new[] { ("C", 8, "unsigned", 1.0, "DEC", "Байт") }).ToArray();
+        var tfd = TestFiles.Tfd(dir, vars, (0xA109, new[] { (1, "B", 0, 8, 8), (1, "C", 8, 8, 0), (2, "B", 0, 8, 0), (3, "A", 0, 16, 0), (15, "F", 0, 16, 0) }));
         var erfd = TestFiles.Erfd(dir, "");
-        var d1 = new ushort[16]; d1[0] = 0xA109; d1[3] = 4; d1[4] = 0x0003; d1[14] = 0x8000; d1[15] = 0x00F0;
+        var d1 = new ushort[16]; d1[0] = 0xA109; d1[1] = 0x2A01; d1[2] = 0x0002; d1[3] = 4; d1[4] = 0x0003; d1[14] = 0x8000; d1[15] = 0x00F0;
         var d2 = (ushort[])d1.Clone(); d2[3] = 5; d2[15] = 0x0001;
         var src = Dat(dir, Mko(3, 25, 1, 9, d1), Mko(4, 25, 1, 9, d2));
         var tt = Path.Combine(dir, "out.tt");
@@ -154,6 +160,8 @@ public class ConverterTests
         new BSU506_SOVP(src, tfd, erfd, tt).Convert(true, true, true, false);
 
         Assert.Equal(new[] { "3=4", "4=5" }, Rows(Path.Combine(dir, "out.csv"), "A"));
+        Assert.Equal(new[] { "3=25.8", "4=25.8" }, Rows(Path.Combine(dir, "out.csv"), "B").Select(r => r.Replace(',', '.')));
+        Assert.Equal(new[] { "3=42", "4=42" }, Rows(Path.Combine(dir, "out.csv"), "C"));
         var ned = TestFiles.Lines(Path.Combine(dir, "out.nedorabotki.txt"));
         Assert.Contains("CG:4 PVV:3 CP:4 СД:", ned[0]);
         Assert.StartsWith("Макс. нештатных прерываний в ЦПр: 4 в ", ned[3]);
@@ -198,7 +206,8 @@ public class ConverterTests
         var s_neg = 0x6000_0000u | (0xFFFEu << 8);
         var words = new uint[] { 0xDEAD0000, 0x03000057, 5 }       // a stray word and a broken array
             .Concat(Array(150, 42, s_neg)).Concat(Array(250, 43, 0x00010000)).ToArray();
-        var src = TestFiles.Write(dir, "f.bin", TestFiles.Words(words));
+        // The recording ends with two bytes short of a word.
+        var src = TestFiles.Write(dir, "f.bin", TestFiles.Words(words).Concat(new byte[] { 0x57, 0 }).ToArray());
         var tt = Path.Combine(dir, "out.tt");
 
         new K001A3SPP(src, tfd, erfd, tt).Convert(true, true, true, false);
@@ -206,7 +215,9 @@ public class ConverterTests
         var csv = TestFiles.Csv(Path.Combine(dir, "out.csv"));
         Assert.Equal(new[] { "1.5;V;42", "1.5;S;-2", "2.5;V;43", "2.5;S;256" }, csv.Select(r => (r[0] + ";" + r[1] + ";" + r[2]).Replace(',', '.')));
         Assert.Equal(2, TestFiles.Lines(Path.Combine(dir, "out.log.txt")).Length);
-        Assert.Contains("V", TestFiles.ReadTT(tt).names.Values);
+        var names = TestFiles.ReadTT(tt).names;
+        var s_id = names.First(n => n.Value == "S").Key;
+        Assert.Equal(new[] { -2.0, 256 }, TestFiles.Bin(Path.Combine(dir, "out.bin")).Where(r => r.id == s_id).Select(r => r.value));
     }
 
     [Fact]
@@ -217,7 +228,8 @@ public class ConverterTests
         var erfd = TestFiles.Erfd(dir, "");
         var arr = new uint[16];
         arr[0] = (9u << 23) | 0x57; arr[1] = 1000u << 13; arr[2] = 7; arr[3] = 0x6000_0000u | 0xFFFF;
-        var src = TestFiles.Write(dir, "f.bin", TestFiles.Words(arr));
+        // The recording ends with three bytes short of a word.
+        var src = TestFiles.Write(dir, "f.bin", TestFiles.Words(arr).Concat(new byte[3]).ToArray());
         var tt = Path.Combine(dir, "out.tt");
 
         new K001A3AP70M(src, tfd, erfd, tt).Convert(true, true, false, false);
@@ -225,7 +237,8 @@ public class ConverterTests
         var csv = TestFiles.Csv(Path.Combine(dir, "out.csv"));
         Assert.Equal(51.2, TestFiles.Num(csv[0][0]), 3);
         Assert.Equal(new[] { "V=7", "S=-1" }, csv.Select(r => r[1] + "=" + r[2]));
-        Assert.Contains("S", TestFiles.ReadTT(tt).names.Values);
+        var s_id = TestFiles.ReadTT(tt).names.First(n => n.Value == "S").Key;
+        Assert.Equal(new[] { -1.0 }, TestFiles.Bin(Path.Combine(dir, "out.bin")).Where(r => r.id == s_id).Select(r => r.value));
     }
 
     [Fact]

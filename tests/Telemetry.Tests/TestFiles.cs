@@ -88,6 +88,15 @@ static class TestFiles
         return Lines(path).Skip(1).Select(l => l.Split(';').Select(f => f.Trim().Trim('"')).ToArray()).ToList();
     }
 
+    /// <summary>
+    /// A .bin of 24-byte records: time, ID and value, all doubles.
+    /// </summary>
+    public static List<(double time, double id, double value)> Bin(string path)
+    {
+        var b = File.ReadAllBytes(path);
+        return Enumerable.Range(0, b.Length / 24).Select(i => (BitConverter.ToDouble(b, i * 24), BitConverter.ToDouble(b, i * 24 + 8), BitConverter.ToDouble(b, i * 24 + 16))).ToList();
+    }
+
     public static double Num(string s)
     {
         return double.Parse(s.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
