@@ -133,8 +133,8 @@ public class XMI_Param : I_TT_Head_With_ID
 			data.Add(TT_Show);
 			//Тип (1byte)
 			data.Add(TT_Type);
-			//Коэффициент (8 байт): 1
-			data.AddRange(BitConverter.GetBytes(1.0));
+			//Коэффициент (8 байт)
+			data.AddRange(BitConverter.GetBytes(TT_Coeff));
 			//Размер (1byte)
 			data.Add(TT_Size);
 			//Определяемые пользователем индексы (5 x 2byte): 1
@@ -503,6 +503,7 @@ public class TT_Sign_Array : TT_Arr
 	/// Unlike the base Set_Word, an index outside 0..15 throws here.
 	/// </summary>
 	public void Set_Word(int index, TT_Sign_Word word) { _words[index] = word; }
+	public new TT_Sign_Word this[int index] => _words[index];
 
 	/// <summary>
 	/// No null check: comparing against null throws rather than returning false.

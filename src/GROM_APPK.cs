@@ -53,7 +53,8 @@ public class GROM_APPK : Converter_Base
                 int kadr_num = 0;
                 while (src_file.Position < src_file.Length)
                 {
-                    src_file.Read(kadr, 0, kadr.Length);
+                    if (src_file.Read(kadr, 0, kadr.Length) < kadr.Length)
+                        break;
                     kadr_num++;
 
                     // Заголовок и слова массива читаются так же, как кадр АТМИ

@@ -99,10 +99,11 @@ public class GROM_MZBN : Converter_Base
                 int kadr_num = 0;
                 while (src_file.Position < src_file.Length)
                 {
-                    src_file.Read(kadr, 0, kadr.Length);
+                    // A short last frame gives only the words it holds.
+                    int read = src_file.Read(kadr, 0, kadr.Length);
                     kadr_num++;
                     words.Clear();
-                    for (int i = 0; i < 255; i++)
+                    for (int i = 0; i < read / 4; i++)
                     {
                         // Word i starts at byte i*4, decoded in the machine byte order used by
                         // BitConverter.
@@ -259,6 +260,7 @@ public class GROM_MZBN : Converter_Base
                 if (_write_bin_file)
                 {
                     bin_file.Flush();
+                    bin_file.Close();
                     // The description file sits beside the binary output: "out.bin" gives
                     // "out.bin.shbl".
                     template.Write_Shbl(_bin_file_name + ".shbl");

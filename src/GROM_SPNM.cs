@@ -94,7 +94,8 @@ public class GROM_SPNM : Converter_Base
                 int kadr_num = 0;
                 while (src_file.Position < src_file.Length)
                 {
-                    src_file.Read(kadr, 0, kadr.Length);
+                    if (src_file.Read(kadr, 0, kadr.Length) < kadr.Length)
+                        break;
                     kadr_num++;
 
                     // Word i comes from byte offset i*4, so words[0] is at byte 8 and words[15] at
@@ -211,6 +212,7 @@ public class GROM_SPNM : Converter_Base
                 if (_write_bin_file)
                 {
                     bin_file.Flush();
+                    bin_file.Close();
                     template.Write_Shbl(_bin_file_name + ".shbl");
                 }
             }

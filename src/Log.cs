@@ -21,6 +21,11 @@ public static class Log
     private static StreamWriter _sw;
 
     /// <summary>
+    /// Журнал пишут поток приложения и фоновый процесс сохранения, поэтому обращения к _sw идут под этой блокировкой
+    /// </summary>
+    private static readonly object _sw_lock = new object();
+
+    /// <summary>
     /// Фоновый процесс сохранения файла
     /// </summary>
     private static BackgroundWorker _flush_worker = new BackgroundWorker()
@@ -92,6 +97,7 @@ public static class Log
     /// </summary>
     private static void Flush()
     {
+        lock (_sw_lock)
             if (_sw != null && _sw.BaseStream != null && _sw.BaseStream.CanWrite)
                 _sw.Flush();
     }
@@ -114,7 +120,12 @@ public static class Log
 
         string dmes= string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1}", DateTime.Now, mes);
 
-        _sw.WriteLine(dmes);
+        lock (_sw_lock)
+        {
+            // Close may have run since the check above.
+            if (!_is_initiated) return;
+            _sw.WriteLine(dmes);
+        }
 
         foreach (var item in _form_writers)
         {
@@ -126,7 +137,9 @@ public static class Log
             }
             catch (Exception ex)
             {
-                 _sw.Write(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} Ошибка при вызове внешней функции лоигрования: {1}", DateTime.Now, ex));
+                lock (_sw_lock)
+                    if (_is_initiated)
+                        _sw.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} Ошибка при вызове внешней функции лоигрования: {1}", DateTime.Now, ex));
             }
         }
     }
@@ -140,8 +153,11 @@ public static class Log
         // Written after the cancel request but while _is_initiated is still true, so this line
         // reaches the file before it is closed.
         Write("======================================Завершение работы======================================\n\n");
-        _sw.Flush();
-        _sw.Close();
-        _is_initiated = false;
+        lock (_sw_lock)
+        {
+            _sw.Flush();
+            _sw.Close();
+            _is_initiated = false;
+        }
     }
 }

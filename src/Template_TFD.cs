@@ -187,10 +187,9 @@ public class Template_TFD
                             // does not show.
                             if (ref_sw == cur_sw)
                             {
-                                // The shared template object is taken and then overwritten, so if
-                                // the same word name appears in several arrays, the last one
-                                // written sets its ID, beg, qntt and varbeg.
-                                cur_sw = ref_sw;
+                                // The word takes the template's signs and keeps its own ID, beg,
+                                // qntt and varbeg, so a word name in several arrays stays apart.
+                                cur_sw.signs = ref_sw.signs;
                                 cur_sw.ID = ref_arr[i].ID;
 
                                 cur_sw.beg = ref_arr[i].beg;

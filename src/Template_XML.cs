@@ -135,12 +135,12 @@ public class Template_XML
 					for (int i = 0; i < arr.Length; i++)
 					{
 						ERFD_Var erfd_var = arr[i];
-						// Sign entries are matched to parameters by exact name; the digital names
-						// were trimmed but origName is not.
-						if (Variables_Dictionary_Name.ContainsKey(erfd_var.origName))
+						// Sign entries are matched to parameters by name, trimmed as the digital
+						// names are.
+						if (Variables_Dictionary_Name.ContainsKey(erfd_var.origName.Trim()))
 						{
 							//Прочитали параметр с признаками. Теперь смотрим на структуру признаков и добавляем параметры в словарь с шаблонами
-							XML_Var xml_var = Variables_Dictionary_Name[erfd_var.origName];
+							XML_Var xml_var = Variables_Dictionary_Name[erfd_var.origName.Trim()];
 							if (erfd_var.Bits != null)
 							{
 								foreach (ERFD_Bit bit in erfd_var.Bits)

@@ -324,8 +324,8 @@ namespace cs_converter
             }
 
             // чтение одной записи из 16-ти слов
-            bool var_is_in_next_word = false; // истина, если часть бит переменной
-            // находится в следующем словлй
+            XML_Var var_is_in_next_word = null; // переменная, часть бит которой
+            // находится в следующем слове
             List<Converter_Base.Data> data_list = new List<Data>();
             List<string> tt_csv_str = new List<string>();
             List<string> sign_arrays_str = new List<string>();
@@ -417,9 +417,9 @@ namespace cs_converter
 
                     // A variable split across two words was already completed from the next word,
                     // so its entry in that word is skipped once.
-                    if (var_is_in_next_word) // если предыдущая переменная была в нескольких словах,
-                    {                        // то она уже скопилась и данную структуру игнорим
-                        var_is_in_next_word = false;
+                    if (var == var_is_in_next_word) // если предыдущая переменная была в нескольких словах,
+                    {                               // то она уже скопилась и данную структуру игнорим
+                        var_is_in_next_word = null;
                         continue;
                     }
 
@@ -437,7 +437,7 @@ namespace cs_converter
                         {
                             var_mask = (uint)Math.Pow(2, wrdNext.Qntt) - 1;
                             value |= (arr[wrd + 1] >> wrdNext.Beg) & var_mask;
-                            var_is_in_next_word = true;
+                            var_is_in_next_word = var;
                         }
                     }
 
@@ -485,7 +485,7 @@ namespace cs_converter
                                 {
                                     data2.data[j] = (byte)((bit >> (8 * j)) & 0xFF);
                                 }
-                                data2.value = bit * var.Coeff;
+                                data2.value = bit;
                                 data_list.Add(data2);
                             }
 
@@ -526,7 +526,7 @@ namespace cs_converter
                                 {
                                     data2.data[j] = (byte)((bits_value >> (8 * j)) & 0xFF);
                                 }
-                                data2.value = bits_value * var.Coeff;
+                                data2.value = bits_value;
                                 data_list.Add(data2);
                             }
 

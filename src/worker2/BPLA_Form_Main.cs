@@ -118,6 +118,7 @@ namespace worker2
             {
                 f_progress.Visible = false;
                 f_settings.Enabled = true;
+                groupBox1.Enabled = true;
 
                 // On success the completion is logged here. On failure the DoWork catch has
                 // already written the exception to the log, so only the message box is shown.
@@ -173,10 +174,11 @@ namespace worker2
                 }
             };
 
-            // The settings group is locked while a job runs, so option changes cannot affect the
-            // job between start and finish.
+            // The settings group and the start buttons are locked while a job runs, so option
+            // changes cannot affect the job and no second job starts before it finishes.
             f_progress.Visible = true;
             f_settings.Enabled = false;
+            groupBox1.Enabled = false;
 
             // The check box states are captured here on the UI thread, because the worker must not
             // read the controls itself.
@@ -233,6 +235,7 @@ namespace worker2
             {
                 f_progress.Visible = false;
                 f_settings.Enabled = true;
+                groupBox1.Enabled = true;
 
                 if (eargs.Error == null)
                 {
@@ -281,6 +284,7 @@ namespace worker2
 
             f_progress.Visible = true;
             f_settings.Enabled = false;
+            groupBox1.Enabled = false;
 
             bw.RunWorkerAsync(new
             {
@@ -336,6 +340,7 @@ namespace worker2
             {
                 f_progress.Visible = false;
                 f_settings.Enabled = true;
+                groupBox1.Enabled = true;
 
                 if (eargs.Error == null)
                 {
@@ -383,6 +388,7 @@ namespace worker2
 
             f_progress.Visible = true;
             f_settings.Enabled = false;
+            groupBox1.Enabled = false;
 
             bw.RunWorkerAsync(new
             {
@@ -439,6 +445,7 @@ namespace worker2
             {
                 f_progress.Visible = false;
                 f_settings.Enabled = true;
+                groupBox1.Enabled = true;
 
                 if (eargs.Error == null)
                 {
@@ -486,6 +493,7 @@ namespace worker2
 
             f_progress.Visible = true;
             f_settings.Enabled = false;
+            groupBox1.Enabled = false;
 
             bw.RunWorkerAsync(new
             {

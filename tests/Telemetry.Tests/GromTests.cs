@@ -93,6 +93,7 @@ public class GromTests
         Assert.Equal(new byte[] { 0xF6, 0xFF }, records.First(r => r.id == u1).data);
 
         Assert.Equal(0, new FileInfo(Path.Combine(dir, "out.bin")).Length % 24);
+        using (new FileStream(Path.Combine(dir, "out.bin"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         Assert.Contains("\"U1\"", File.ReadAllText(Path.Combine(dir, "out.bin.shbl"), TestFiles.Cp1251));
         Assert.Contains("ТМ №4", File.ReadAllText(Path.Combine(dir, "out.log.txt"), TestFiles.Cp1251));
         Assert.True(File.Exists(Path.Combine(dir, "out.decode_log")));
@@ -263,6 +264,12 @@ public class GromTests
         Assert.Equal("U1", tfd_pair.Find_Array(34)[2].name);
         Assert.Equal(-1, tfd_pair.Find_Array(7).Get_Number());
         Assert.Equal(34, tfd_pair.Find_Sign_Array(34).Get_Number());
+
+        // FL in two arrays: each sign array has its own word, with the template's signs.
+        Dir(out var tfd3, out var erfd3, (34, Words), (35, new[] { (7, "FL", 0, 16, 0) }));
+        var tfd_pair3 = new Template_TFD(tfd3, erfd3);
+        Assert.Equal((15, 0), ((int)tfd_pair3.Find_Sign_Array(34)[3].beg, (int)tfd_pair3.Find_Sign_Array(35)[7].beg));
+        Assert.Equal("Готов", tfd_pair3.Find_Sign_Array(35)[7].signs[0].name);
     }
 
     [Fact]
