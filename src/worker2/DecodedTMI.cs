@@ -2574,8 +2574,8 @@ namespace worker2
 								isStartStat = (kadr_counter++ % mod) == 0;
 								if ((Settings.PROT_MODE >= 7) && (Settings.PROT_MODE <= 8))
 								{
-									WriteHEX(@"***** Кадр № " + curPrintKadr++ + @" *****" + "\n");
-									WriteHEX2(@"***** Кадр № " + curPrintKadr + @" *****" + "\n");
+									WriteHEX(@"***** Кадр № " + curPrintKadr + @" *****" + "\n");
+									WriteHEX2(@"***** Кадр № " + curPrintKadr++ + @" *****" + "\n");
 								}
 							}
 
@@ -2659,8 +2659,8 @@ namespace worker2
 					isStartStat = (kadr_counter++ % mod) == 0;
 					if ((Settings.PROT_MODE >= 7) && (Settings.PROT_MODE <= 8))
 					{
-						WriteHEX(@"***** Кадр № " + curPrintKadr++ + @" *****" + "\n");
-						WriteHEX2(@"***** Кадр № " + curPrintKadr + @" *****" + "\n");
+						WriteHEX(@"***** Кадр № " + curPrintKadr + @" *****" + "\n");
+						WriteHEX2(@"***** Кадр № " + curPrintKadr++ + @" *****" + "\n");
 					}
 				}
 
@@ -2887,7 +2887,9 @@ namespace worker2
 					}
 				}
 
-				if (Count.Count > 1)
+				// Once the count is divided down to 0 the thresholds no longer change, so the
+				// division stops there.
+				if (Count.Count > 1 && countAll > 0)
 				{
 					if (good_ind.Count == 0 || bad_ind.Count > good_ind.Count * 10)
 					{

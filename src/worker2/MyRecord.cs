@@ -105,7 +105,7 @@ namespace worker2
         {
             if (b == null) return false;
             if (this.Time < b.Time) return true;
-            if (this.SBLID <= b.SBLID) return true;
+            if (this.Time == b.Time && this.SBLID < b.SBLID) return true;
             return false;
         }
 

@@ -31,13 +31,14 @@ namespace worker2
         /// </summary>
         public void SaveToFile(String FileName)
         {
-            StreamWriter outStream = new StreamWriter(new FileStream(FileName, FileMode.Create), Encoding.GetEncoding(1251));
-            foreach(FlatRecord r in V)
+            using (StreamWriter outStream = new StreamWriter(new FileStream(FileName, FileMode.Create), Encoding.GetEncoding(1251)))
             {
-                outStream.Write("{0};\"{1}\";\"{2}\";{3};{4}\n",r.ID,r.Name,r.Comment,r.Format,r.Scale);
+                foreach(FlatRecord r in V)
+                {
+                    outStream.Write("{0};\"{1}\";\"{2}\";{3};{4}\n",r.ID,r.Name,r.Comment,r.Format,r.Scale);
+                }
+                outStream.Flush();
             }
-            outStream.Flush();
-            outStream.Close();
         }
     }
 

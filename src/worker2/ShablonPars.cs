@@ -71,12 +71,11 @@ namespace worker2
                     // Columns after the 13th are ignored.
                     while (reader.ReadRow(row))
                     {
+                        // Reset on every row, so only a row that reaches column 12 gets its own
+                        // colour; all other rows get -1.
+                        this.Color = "-1";
                         for (int i = 0; i < row.Count; i++)
                         {
-                            // Reset on every column, so only a row that reaches column 12 gets its
-                            // own colour; all other rows get -1.
-                            this.Color = "-1";
-
                             switch (i)
                             {
                                 case 0:
@@ -134,9 +133,8 @@ namespace worker2
                                 // none of the keywords leaves mas_type, mas_subtype and mas_shift
                                 // as the previous row set them.
                                 string s = Location.ToUpper();
-                                // The location must contain "№" followed by the record number.
-                                // Without it, Substring gets a negative index and throws, and the
-                                // row is logged and skipped.
+                                // The location holds "№" followed by the record number; without
+                                // it the number is 0.
                                 rec.mas_num = GetNumber("№", s);
                                 if (s.IndexOf("ПРИЗН") != -1)
                                 {
@@ -384,11 +382,11 @@ namespace worker2
 
                             try
                             {
-                                // First '.' is replaced with the culture separator; if that
-                                // throws, ',' is replaced instead. Example: under a culture using
-                                // ',', "0.5" becomes "0,5" and reads as 0.5.
-                                rec.par_scale = Convert.ToDouble(i.GetParametrValue("Scale", "1").Replace('.', c[0]));
-                                rec.par_add_value = Convert.ToDouble(i.GetParametrValue("AddValue", "0").Replace('.', c[0]));
+                                // Both '.' and ',' are replaced with the culture separator, so
+                                // "0.5" and "0,5" read as 0.5 under any culture; if that throws,
+                                // only ',' is replaced.
+                                rec.par_scale = Convert.ToDouble(i.GetParametrValue("Scale", "1").Replace('.', c[0]).Replace(',', c[0]));
+                                rec.par_add_value = Convert.ToDouble(i.GetParametrValue("AddValue", "0").Replace('.', c[0]).Replace(',', c[0]));
                             }
                             catch (Exception)
                             {
@@ -406,9 +404,9 @@ namespace worker2
                             // bits are cut to the width of par_type, so par_type must already be
                             // read. Example: -1 with par_type 4 gives 0xFFFF = 65535, with
                             // par_type 6 gives 255, and with par_type 0 or 1 all 64 bits stay set.
-                            // A value that is not a decimal integer, such as 0xFF, throws here,
-                            // and the whole section is reported and skipped.
-                            if (Convert.ToInt64(sMask) < 0)
+                            // A value that is not a decimal integer, such as 0xFF, throws, and the
+                            // whole section is reported and skipped.
+                            if (sMask.StartsWith("-"))
                             {
                                 ulong uMask;
                                 unsafe
@@ -574,7 +572,7 @@ namespace worker2
 
             }
 
-            return String.Format(text.ToString());
+            return text.ToString();
         }
 
 
@@ -642,7 +640,7 @@ namespace worker2
             int idPos = str.IndexOf(substr);
 
             int ID;
-            if (idPos != 0)
+            if (idPos != -1)
                 bpos = int.Parse(FindNumber(str.Substring(idPos + substr.Length - 1)));
             else
             {

@@ -19,7 +19,7 @@ namespace worker2
         /// Byte length of one chunk, always a whole multiple of 24, so no record is split across
         /// two chunks.
         /// </summary>
-        public static int FILE_LEN;
+        public static long FILE_LEN;
         /// <summary>
         /// Overwritten by each sort call from its NumOfBufFiles argument, so the last caller's
         /// value stays in effect.
@@ -274,7 +274,6 @@ namespace worker2
             }
             for (int i = 0; i < MAX_FILES; i++) {
                 bufferFiles.Add(new MyFile(Settings.TEMP_DIR + "tmp_" + i + ".bin", FileMode.Create));
-                // i * FILE_LEN is int arithmetic, so sources over about 2 GB overflow here.
                 Source.fs.Position = i * FILE_LEN;
                 if (LOG_TO_CONSOLE) {
                     Console.WriteLine("{0}\t-\t{1}\t{2}", Source.fs.Position, (i + 1) * FILE_LEN,
@@ -724,16 +723,16 @@ namespace worker2
         }
 
         /// <summary>
-        /// Sorts in memory per chunk, then does one k-way merge. Chunks are cut by raw byte count,
-        /// not by a whole number of records.
+        /// Sorts in memory per chunk, then does one k-way merge. Chunks are cut at whole records.
         /// </summary>
         public string SortTMI_OneTime(string SourceFileName, int NumOfBufFiles, string KDRFileName) {
             var sortingTime = DateTime.Now;
 
             var stream = File.Open(SourceFileName, FileMode.Open);
             var streamLenght = stream.Length;
-            // Bytes per chunk are rounded up. For example, 100 bytes over 3 files gives 34.
-            var packLenght = (int)Math.Ceiling((double)streamLenght / NumOfBufFiles);
+            // Records per chunk are rounded up. For example, 100 records over 3 files gives 34
+            // records, 816 bytes.
+            var packLenght = (int)Math.Ceiling((double)(streamLenght / 24) / NumOfBufFiles) * 24;
             var bufferFiles = new List<FileStream>(NumOfBufFiles);
             var packBuffer = new byte[packLenght];
 
@@ -747,6 +746,7 @@ namespace worker2
                 buffer_file.Flush();
                 bufferFiles.Add(buffer_file);
             }
+            stream.Close();
 
             foreach (var fileStream in bufferFiles) {
                 var recordList = new List<MyRecord>(packLenght / 24);
@@ -813,6 +813,7 @@ namespace worker2
                 }
             }
             outFileSort.Flush();
+            outFileSort.Close();
 
             var removeList = new List<string>(bufferFiles.Count);
             foreach (var fileStream in bufferFiles) {
@@ -897,7 +898,7 @@ namespace worker2
 
                 F = bufferFiles[i];
                 bufferFiles.RemoveAt(i);
-                MyFile.SortFileByParam(ref F);
+                MyFile.SortFile(ref F);
                 bufferFiles.Insert(i, F);
             }
 

@@ -85,7 +85,7 @@ namespace worker2
             List<INISection> lSections = new List<INISection>();
             try
             {
-                using (FileStream fssIni = File.Open(file, FileMode.OpenOrCreate))
+                using (FileStream fssIni = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     // The file is read as Windows-1251 text.
                     using (StreamReader srrIni = new StreamReader(fssIni, Encoding.GetEncoding(1251)))
@@ -104,8 +104,9 @@ namespace worker2
                                     if (curSection != null) lSections.Add(curSection);
                                     //Создать новый объект
                                     iChPos = strStr.IndexOf("]");
-                                    // The name is the text between '[' and the first ']': "[Main]"
-                                    // gives "Main".
+                                    if (iChPos < 0) iChPos = strStr.Length;
+                                    // The name is the text between '[' and the first ']', or the
+                                    // end of the line: "[Main]" gives "Main".
                                     strStr = strStr.Substring(1, iChPos - 1);
                                     curSection = new INISection();
                                     curSection.INISectionName = strStr;
@@ -113,11 +114,12 @@ namespace worker2
                                 }
                                 else
                                 {
-                                    if (strStr.Substring(0, 1) != ";")
+                                    if (strStr.Substring(0, 1) != ";" && strStr.IndexOf("=") >= 0 && curSection != null)
                                     {
-                                        // Lines starting with ';' are comments. Other lines split
-                                        // at the first '=', so "a = b=c" gives name "a" and value
-                                        // "b=c".
+                                        // Lines starting with ';' are comments; lines with no '='
+                                        // and lines before the first section are passed over.
+                                        // Other lines split at the first '=', so "a = b=c" gives
+                                        // name "a" and value "b=c".
                                         iChPos = strStr.IndexOf("=");
                                         string strn = strStr.Substring(0, iChPos);
                                         strn = strn.Trim();
@@ -130,7 +132,7 @@ namespace worker2
                                         curSection.INIValue.Add(strz);
                                     }
                                     strStr = srrIni.ReadLine();
-                                    if (strStr == null)
+                                    if (strStr == null && curSection != null)
                                     {
                                         // Stores the last section when the file ends right after a
                                         // key line.

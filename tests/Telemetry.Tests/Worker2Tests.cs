@@ -85,13 +85,13 @@ public class Worker2Tests
     /// <summary>
     /// Sets DecodedTMI up as Program.2 does for `worker2.exe KDR TEMPLATE OUT PROT TIME EQUAL VALUE TEMP_DIR`.
     /// </summary>
-    static DecodedTMI Batch(string dir, byte[] kdr, int prot, int time = 1, int equal = 2, int value = 2, string out_name = "out.txt", string sbl = Sbl, int buffers = 0)
+    static DecodedTMI Batch(string dir, byte[] kdr, int prot, int time = 1, int equal = 2, int value = 2, string out_name = "out.txt", string sbl = Sbl, int buffers = 0, string sbl_file = null)
     {
         var tmi = new DecodedTMI();
         tmi.KDRFilename = TestFiles.Write(dir, "t.kdr", kdr);
         Settings.PROT_MODE = prot;
         if (prot < 6 || prot > 8)
-            tmi.OpenShablon(TestFiles.Write(dir, "t.sbl", sbl), SHABLON_MODE.INI);
+            tmi.OpenShablon(sbl_file ?? TestFiles.Write(dir, "t.sbl", sbl), SHABLON_MODE.INI);
         tmi.OutTXTFileName = Path.Combine(dir, out_name);
         Settings.TIME_MODE = time;
         Settings.EQUAL_REPEAT_MODE = equal;
@@ -111,7 +111,7 @@ public class Worker2Tests
     }
 
     [Fact]
-    public void Prot1_TextProtocolUnsorted_ValueModeKeepsChanges()
+    public async System.Threading.Tasks.Task Prot1_TextProtocolUnsorted_ValueModeKeepsChanges()
     {
         var dir = TestFiles.NewDir();
         Batch(dir, Telemetry(), 1);
@@ -127,6 +127,40 @@ public class Worker2Tests
 
         Batch(dir, Telemetry(), 1, value: 1, out_name: "value.txt");
         Assert.Equal(new[] { "100", "101", "0.5", "0x0002" }, Protocol(Path.Combine(dir, "value.txt")).Select(l => l.Split(' ')[4].Replace(',', '.')));
+
+        // A key before the first section, a line with no '=' and a header with no ']' are passed
+        // over, in a template that another reader holds open; a refused one shows a box that waits.
+        var held = TestFiles.Write(dir, "held.sbl", "Версия=2\n" + Sbl.Replace("Name=P5\n", "Name=P5\nбез знака\n").Replace("[Param3]", "[Param3"));
+        using (new FileStream(held, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            var run = System.Threading.Tasks.Task.Run(() => Batch(dir, Telemetry(), 1, out_name: "held.txt", sbl_file: held));
+            Assert.Same(run, await System.Threading.Tasks.Task.WhenAny(run, System.Threading.Tasks.Task.Delay(30000)));
+        }
+        Assert.Equal(Protocol(Path.Combine(dir, "out.txt")), Protocol(Path.Combine(dir, "held.txt")));
+    }
+
+    [Fact]
+    public void Sorting_MergesWholeRecordsByTimeThenNumber()
+    {
+        var dir = TestFiles.NewDir();
+        Settings.TEMP_DIR = dir;
+        // 100 records over 3 parts, times and numbers repeating.
+        var recs = Enumerable.Range(0, 100).Select(i => new MyRecord(new Random()) { Time = (i * 7) % 10, SBLID = (i * 3) % 7, Value = i }).ToList();
+        var src = TestFiles.Write(dir, "recs.bin", recs.SelectMany(r => r.ToArr()).ToArray());
+        var order = recs.OrderBy(r => r.Time).ThenBy(r => r.SBLID).Select(r => (r.Time, r.SBLID));
+
+        var sorted = new SortTMI().SortTMI_OneTime(src, 3, Path.Combine(dir, "t.kdr"));
+        Assert.Equal(order, TestFiles.Bin(sorted).Select(r => (r.time, r.id)));
+        // Both files are closed.
+        using (new FileStream(src, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+        using (new FileStream(sorted, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+
+        // The older pass sorts the parts as it merges them, by time.
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = dir;
+        try { new SortTMI().SortTMI_old(new[] { src, "3" }); }
+        finally { Environment.CurrentDirectory = cwd; }
+        Assert.Equal(order.Select(r => r.Time), TestFiles.Bin(Directory.GetFiles(dir, "buf*.bin").Single()).Select(r => r.time));
     }
 
     [Fact]
@@ -253,7 +287,7 @@ public class Worker2Tests
             "[Param2]\nNumberMas=10\nTypeMas=1\nOffset=1\nName=HI\nTypePar=7\nOutputFmt=3\nMask=-1\n" +
             "[Param3]\nNumberMas=10\nTypeMas=1\nOffset=0\nName=LO\nTypePar=7\nOutputFmt=3\nMask=-1\n" +
             // 32-bit signed from RS words 1-2 (low word first), scaled: value / 4 - 10
-            "[Param4]\nNumberMas=2\nTypeMas=8\nOffset=2\nName=LONG\nTypePar=3\nOutputFmt=4\nScale=4\nAddValue=-10\nMask=-1\n" +
+            "[Param4]\nNumberMas=2\nTypeMas=8\nOffset=2\nName=LONG\nTypePar=3\nOutputFmt=4\nScale=4,0\nAddValue=-10\nMask=-1\n" +
             // word with swapped bytes
             "[Param5]\nNumberMas=2\nTypeMas=8\nOffset=6\nName=SWAP\nTypePar=10\nOutputFmt=0\nMask=65535\n";
         var kdr = Kdr((PM(Bshv, (9, 0, 0xABCD), (10, 0, 0x80FF)), true),
@@ -273,7 +307,7 @@ public class Worker2Tests
         var csv = TestFiles.Write(dir, "t.csv",
             "Имя;Расположение;Комментарий;Параметр;Тип;Формат;Масштаб;Добавка;Система;Маска;Сдвиг;Краткое\r\n" +
             ";ПРИЗН №5;Параметр 5;P5;WORD;DEC;1;0;СУ;0xFFFF;0;\r\n" +
-            ";ПРИЗН №6;Знаковый;P6;SMALLINT;FLOAT;2;1;СУ;0xFFFF;0;\r\n" +
+            ";№6 ПРИЗН;Знаковый;P6;SMALLINT;FLOAT;2;1;СУ;0xFFFF;0;\r\n" +
             ";\"РАЗ БЦВС №3; СМЕЩЕНИЕ:2\";РС слово 1;R3;WORD;HEX;1;0;СУ;65535;0;\r\n");
         var tmi = new DecodedTMI();
         tmi.OpenShablon(csv, SHABLON_MODE.CSV);
