@@ -370,7 +370,7 @@ public class BSU506_BCVS : Converter_Base_MKO
                 {
                     tt_rec.data[size_iter] = (Byte)((res_val >> (8 * size_iter)) & 0x000000FF);
                 }
-                tt_rec.value = res_val * curr.Coeff;
+                tt_rec.value = Bin_Value(res_val, curr) * curr.Coeff;
                 tt_data.Add(tt_rec);
                 if (write_csv_file == true)
                 {

@@ -368,7 +368,7 @@ public class BSU506_SOVP : Converter_Base_MKO
 				bin.data = new byte[bytes_size];
 				for (int ibin = 0; ibin < bytes_size; ibin++)
 					bin.data[ibin] = (byte)((value0 >> (ibin * 8)) & 0xFF);
-				bin.value = value0 * var.Coeff;
+				bin.value = Bin_Value(value0, var) * var.Coeff;
 				_bin_data.Add(bin);
 
 				if (write_csv_file)

@@ -145,7 +145,7 @@ public class K001A3AP70M : Converter_Base
 
                 // The scaled value is the raw value times Coeff, a sign-extended one taken as
                 // negative.
-                d.value = (var.Type == "signed" ? (int)value : (double)value) * var.Coeff;
+                d.value = Bin_Value(value, var) * var.Coeff;
                 all_data.Add(d);
 
                 if (write_csv_file) {

@@ -156,7 +156,7 @@ public class K001A3SPP : Converter_Base
                         data.data[ii] = (byte)((val >> (ii * 8)) & 0xff);
                     }
                     // The scaled value takes a sign-extended val as negative.
-                    data.value = (p.Type == "signed" ? (int)val : (double)val) * p.Coeff;
+                    data.value = Bin_Value(val, p) * p.Coeff;
                     Data.Add(data);
                     if (write_csv_file)
                     {

@@ -365,7 +365,7 @@ public class Converter_Base_MKO : Converter_Base
                 for (int j = 0; j < byte_cnt; j++)
                     buff_rec.data[j] = (byte)((word_val >> (8 * j)) & 0xFF);
 
-                buff_rec.value = word_val * var.Coeff;
+                buff_rec.value = Bin_Value(word_val, var) * var.Coeff;
                 data_list.Add(buff_rec);
 
                 if (write_csv_file)
@@ -763,7 +763,7 @@ public class BSU506_BINS : Converter_Base_MKO
                     for (int j = 0; j < byte_cnt; j++)
                         buff_rec.data[j] = (byte)((word_val >> (8 * j)) & 0xFF);
 
-                    buff_rec.value = word_val * var.Coeff;
+                    buff_rec.value = Bin_Value(word_val, var) * var.Coeff;
                     data_list.Add(buff_rec);
 
                     if (write_csv_file)
@@ -809,7 +809,7 @@ public class BSU506_BINS : Converter_Base_MKO
                 for (int j = 0; j < byte_cnt; j++)
                     buff_rec.data[j] = (byte)((word_val >> (8 * j)) & 0xFF);
 
-                buff_rec.value = word_val * var.Coeff;
+                buff_rec.value = Bin_Value(word_val, var) * var.Coeff;
                 data_list.Add(buff_rec);
 
                 if (write_csv_file)

@@ -223,6 +223,23 @@ namespace cs_converter
             return (head.Coeff != 0 ? value * head.Coeff : value).ToString();
         }
 
+        /// <summary>
+        /// Значение для файла bin до умножения на коэффициент: знаковые типы берут младшие 8, 16 или 32 бита со знаком, как в Format_Value
+        /// </summary>
+        protected double Bin_Value(uint value, XML_Var head)
+        {
+            if (head.Get_TT_Type_enum() == Type_enum.Знаковый)
+            {
+                switch (head.Size)
+                {
+                    case 8: return (sbyte)value;
+                    case 16: return (Int16)value;
+                    case 32: return (Int32)value;
+                }
+            }
+            return value;
+        }
+
         private void Update_T_VKL_ML(uint t_vkl_ml, bool check_time_overflows)
         {
             // Only the low 16 bits of the machine-part timer are kept; the high word comes from
@@ -454,7 +471,7 @@ namespace cs_converter
                     }
                     // Unlike Format_Value, a Coeff of 0 here yields 0 and is not treated as a
                     // factor of 1.
-                    data.value = value * var.Coeff;
+                    data.value = Bin_Value(value, var) * var.Coeff;
 
                     data_list.Add(data);
                     if (write_csv_file)

@@ -92,7 +92,7 @@ public class GromTests
         Assert.Equal(new[] { 5f, 10f }, records.Where(r => r.id == u1).Select(r => r.time));
         Assert.Equal(new byte[] { 0xF6, 0xFF }, records.First(r => r.id == u1).data);
 
-        Assert.Equal(0, new FileInfo(Path.Combine(dir, "out.bin")).Length % 24);
+        Assert.Equal(new[] { -5, 2.0 }, TestFiles.Bin(Path.Combine(dir, "out.bin")).Where(r => r.id == u1).Select(r => r.value));
         using (new FileStream(Path.Combine(dir, "out.bin"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         Assert.Contains("\"U1\"", File.ReadAllText(Path.Combine(dir, "out.bin.shbl"), TestFiles.Cp1251));
         Assert.Contains("ТМ №4", File.ReadAllText(Path.Combine(dir, "out.log.txt"), TestFiles.Cp1251));
