@@ -189,32 +189,7 @@ public class GROM_SPNM : Converter_Base
                     log_file.Close();
                 }
 
-                tt_file.Flush();
-
-                // The header of used parameters is known only after all frames. It is written to
-                // tmp.tt in the program directory, the TT data is appended, and tmp.tt replaces
-                // the TT file; both streams are closed before the delete and the move.
-                string tmp_file_name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tmp.tt");
-                using (var tmp_file = new FileStream(tmp_file_name, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
-                {
-                    template.Write_Head_Used(tmp_file, _used_heads, _tt_with_comments);
-                    tmp_file.Flush();
-                    tt_file.Position = 0;
-                    tt_file.CopyTo(tmp_file);
-                    tmp_file.Flush();
-                    tt_file.Close();
-                    tmp_file.Flush();
-                    tmp_file.Close();
-                    File.Delete(_tt_file_name);
-                    File.Move(tmp_file_name, _tt_file_name);
-                }
-
-                if (_write_bin_file)
-                {
-                    bin_file.Flush();
-                    bin_file.Close();
-                    template.Write_Shbl(_bin_file_name + ".shbl");
-                }
+                Write_Head_And_Close(template, tt_file, bin_file);
             }
         }
 

@@ -440,31 +440,7 @@ public class K001A3AP70M : Converter_Base
                             // The parameter records are written first and the header is built
                             // afterwards, because only the variables actually seen (_used_heads)
                             // go into the header.
-                            fs_tt.Flush();
-
-                            string tmp_file_name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tmp.tt");
-                            using (FileStream tt_fs = new FileStream(tmp_file_name, FileMode.Create, FileAccess.ReadWrite, FileShare.Read)) {
-                                tmpl.Write_Head_Used (tt_fs, _used_heads, _tt_with_comments);
-                                tt_fs.Flush();
-                                // The records are appended after the header in a temporary file,
-                                // which then replaces the original parameter file.
-                                fs_tt.Position = 0;
-                                fs_tt.CopyTo(tt_fs);
-                                tt_fs.Flush();
-                                fs_tt.Close();
-                                tt_fs.Flush();
-                                tt_fs.Close();
-                            }
-                            File.Delete(_tt_file_name);
-                            File.Move(tmp_file_name, _tt_file_name);
-
-                            if (_write_bin_file) {
-                                fs_bin.Flush();
-                                fs_bin.Close();
-                                // The template description is saved next to the binary copy, with
-                                // ".shbl" added to its name.
-                                tmpl.Write_Shbl(_bin_file_name + ".shbl");
-                            }
+                            Write_Head_And_Close(tmpl, fs_tt, fs_bin);
                         }
                     }
                 }

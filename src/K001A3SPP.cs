@@ -463,30 +463,7 @@ public class K001A3SPP : Converter_Base
                             errors_stream.Flush();
                             errors_stream.Close();
                         }
-                        tt_stream.Flush();
-                        // As in the other converter, the tt header of used parameters is written
-                        // into tmp.tt, the record body is appended after it, and tmp.tt replaces
-                        // the tt file.
-                        string tmp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tmp.tt");
-                        using (FileStream tmp_stream = new FileStream(tmp, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
-                        {
-                            template.Write_Head_Used(tmp_stream, _used_heads, _tt_with_comments);
-                            tmp_stream.Flush();
-                            tt_stream.Position = 0;
-                            tt_stream.CopyTo(tmp_stream);
-                            tmp_stream.Flush();
-                            tt_stream.Close();
-                            tmp_stream.Flush();
-                            tmp_stream.Close();
-                            File.Delete(_tt_file_name);
-                            File.Move(tmp, _tt_file_name);
-                        }
-                        if (_write_bin_file)
-                        {
-                            bin_stream.Flush();
-                            bin_stream.Close();
-                            template.Write_Shbl(_bin_file_name + ".shbl");
-                        }
+                        Write_Head_And_Close(template, tt_stream, bin_stream);
                     }
                     
                 }
