@@ -82,13 +82,12 @@ public class BSU506_BCVS : Converter_Base_MKO
                 bin_file = new FileStream(_bin_file_name, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
             }
 
-            StreamWriter tt_csv = null;
+            StreamWriter sign_writer = null;
             if (_only_bin_file == false)
             {
-                // tt_csv is the per-parameter CSV table; it is null when only the bin file is
-                // wanted, which Parse_Kadr_MKO relies on by being called only with write_csv_file
-                // deciding whether to fill it.
-                tt_csv = new StreamWriter(_sign_txt_file_name, false, Text_Files_Encoding);
+                // sign_writer is the log of signal changes; it is null when only the bin file is
+                // wanted.
+                sign_writer = new StreamWriter(_sign_txt_file_name, false, Text_Files_Encoding);
             }
 
             StreamWriter csv = null;
@@ -136,7 +135,7 @@ public class BSU506_BCVS : Converter_Base_MKO
 
                 // Parsing happens before the arrays dump so the dump sees the frame exactly as
                 // decoded, including the AMK time shift.
-                Parse_Kadr_MKO(sh, f_out, bin_file, csv, write_csv_file, tt_csv, kadr, write_subparams_to_tt, check_time_overflows);
+                Parse_Kadr_MKO(sh, f_out, bin_file, csv, write_csv_file, sign_writer, kadr, write_subparams_to_tt, check_time_overflows);
 
                 #region Заполнение файла arrays.txt
                 //Значение БК из массива
@@ -191,8 +190,8 @@ public class BSU506_BCVS : Converter_Base_MKO
             if (_only_bin_file == false)
             {
                 f_out.Flush();
-                tt_csv.Flush();
-                tt_csv.Close();
+                sign_writer.Flush();
+                sign_writer.Close();
 
                 // 262144000 bytes = 250 * 1024 * 1024.
                 const Int64 CSV_LIMIT = 262144000; // 250 Мб
