@@ -89,11 +89,9 @@ public class K_051m_ATMI : Converter_Base
                             // hex digits, e.g. index 3 with value 255 gives " 3:000000FF".
                             sb2.AppendFormat(" {0,2}:{1:X08}", ii, kadr.Params[ii]);
                         }
-                        String str2 = sb2.ToString();
-                        String outstr3 = String.Format("{0:G} ({1,8:f2}) Type:{2} Cnt:{3,2} СД:{4}\n",
-                            kadr.Time(), kadr.Takt, kadr.ATMI_Type, kadr.Param_Count, str2
+                        arrays_stream.Write("{0:G} ({1,8:f2}) Type:{2} Cnt:{3,2} СД:{4}\n",
+                            kadr.Time(), kadr.Takt, kadr.ATMI_Type, kadr.Param_Count, sb2.ToString()
                             );
-                        arrays_stream.Write(outstr3);
                     }
                 }
                 Log.Write("Всего просмотрено кадров: " + cnt_kadrs);
