@@ -183,8 +183,7 @@ public class Template_TFD
                         cur_sw.ID = 0;
                         foreach (TT_Sign_Word ref_sw in _template_sig_head)
                         {
-                            // This compares with the == defined for TT_Sign_Word, which this file
-                            // does not show.
+                            // TT_Sign_Word's == compares the words by name.
                             if (ref_sw == cur_sw)
                             {
                                 // The word takes the template's signs and keeps its own ID, beg,

@@ -425,9 +425,9 @@ namespace cs_converter
                     break;
 
                 List<XML_Array_Word> gr = mas[wrd];
-                foreach (XML_Array_Word wjr in gr)
+                foreach (XML_Array_Word arr_word in gr)
                 {
-                    var var = wjr.Var;
+                    var var = arr_word.Var;
 
                     if (!_used_heads.Contains(var))
                         _used_heads.Add(var);
@@ -441,16 +441,16 @@ namespace cs_converter
                     }
 
                     // Mask of Qntt low bits, e.g. Qntt 5 gives 0x1F.
-                    uint var_mask = (uint)Math.Pow(2, wjr.Qntt) - 1; // маска битов переменной
+                    uint var_mask = (uint)Math.Pow(2, arr_word.Qntt) - 1; // маска битов переменной
                     // Bits are placed at Var_beg within the variable, so the first part forms the
                     // high part and the next-word part is ORed in below it.
-                    uint value = ((arr[wrd]) >> wjr.Beg & var_mask) << wjr.Var_beg; // значение переменной
+                    uint value = ((arr[wrd]) >> arr_word.Beg & var_mask) << arr_word.Var_beg; // значение переменной
                     // Reads mas[wrd + 1] even at the last word, so the template must provide an
                     // entry list for index 16.
                     List<XML_Array_Word> grNext = mas[wrd + 1];
                     foreach (XML_Array_Word wrdNext in grNext)
                     {
-                        if (wjr.Var == wrdNext.Var) // если она есть в следующем слове, то добавляем
+                        if (arr_word.Var == wrdNext.Var) // если она есть в следующем слове, то добавляем
                         {
                             var_mask = (uint)Math.Pow(2, wrdNext.Qntt) - 1;
                             value |= (arr[wrd + 1] >> wrdNext.Beg) & var_mask;

@@ -162,8 +162,8 @@ namespace worker2
 
                     // The converter always overwrites its output files and runs in this one
                     // worker thread.
-                    var gdbn = new GROM_MZBN(src_file, digit_file, sign_file, tt_file);
-                    gdbn.Convert(write_subpar, write_csv, write_arrays, check_time_overflows);
+                    var gmzbn = new GROM_MZBN(src_file, digit_file, sign_file, tt_file);
+                    gmzbn.Convert(write_subpar, write_csv, write_arrays, check_time_overflows);
                 }
                 catch (Exception ex)
                 {
@@ -272,8 +272,8 @@ namespace worker2
 
                     // The converter class here is the only difference from the *.reg path of
                     // b_start_appk_Click, which opens the same file type.
-                    var gdbn = new GROM_SPNM(src_file, digit_file, sign_file, tt_file);
-                    gdbn.Convert(write_subpar, write_csv, write_arrays, check_time_overflows);
+                    var gspnm = new GROM_SPNM(src_file, digit_file, sign_file, tt_file);
+                    gspnm.Convert(write_subpar, write_csv, write_arrays, check_time_overflows);
                 }
                 catch (Exception ex)
                 {

@@ -69,8 +69,8 @@ public class GromTests
         var src = TestFiles.Write(dir, "f.reg", RegFrame(Array34(250, 0xFFF6, 0x51, 0x00010002, 0xFF)).Concat(RegFrame(Array34(500, 4, 0x50, 7, 1))).ToArray());
         var tt = Path.Combine(dir, "out.tt");
 
-        var gdbn = new GROM_SPNM(src, tfd, erfd, tt);
-        gdbn.Convert(true, true, true, true);
+        var gspnm = new GROM_SPNM(src, tfd, erfd, tt);
+        gspnm.Convert(true, true, true, true);
 
         var csv = TestFiles.Csv(Path.Combine(dir, "out.csv"));
         Assert.Equal(new[] { "5", "U1", "-5", "0xFFF6" }, Row(csv, "U1").Take(4));
