@@ -300,7 +300,7 @@ namespace worker2
 		{
 			var mfIn = new MyFile(InFileName, FileMode.Open);
 
-			if (mfIn.fs.Length >= 24)
+			if (mfIn.fs.Length >= MyRecord.ELEM_SIZE)
 			{
 				var mfOut = new MyFile(InFileName + "_", FileMode.Create);
 				while (mfIn.fs.Position < mfIn.fs.Length)

@@ -64,9 +64,7 @@ namespace worker2
                 byteArray[0] = (byte)((d & 0x00000000000000FF));
                 byteArray[1] = (byte)((d & 0x000000000000FF00) >> 8);
                 byteArray[2] = (byte)((d & 0x0000000000FF0000) >> 16);
-                // ELEM_SIZE is used here as the shift count 24 for the fourth byte, so this shift
-                // moves with any change to ELEM_SIZE. The same holds for bytes 11 and 19.
-                byteArray[3] = (byte)((d & 0x00000000FF000000) >> ELEM_SIZE);
+                byteArray[3] = (byte)((d & 0x00000000FF000000) >> 24);
                 byteArray[4] = (byte)((d & 0x000000FF00000000) >> 32);
                 byteArray[5] = (byte)((d & 0x0000FF0000000000) >> 40);
                 byteArray[6] = (byte)((d & 0x00FF000000000000) >> 48);
@@ -77,7 +75,7 @@ namespace worker2
                 byteArray[8] = (byte)((d & 0x00000000000000FF));
                 byteArray[9] = (byte)((d & 0x000000000000FF00) >> 8);
                 byteArray[10] = (byte)((d & 0x0000000000FF0000) >> 16);
-                byteArray[11] = (byte)((d & 0x00000000FF000000) >> ELEM_SIZE);
+                byteArray[11] = (byte)((d & 0x00000000FF000000) >> 24);
                 byteArray[12] = (byte)((d & 0x000000FF00000000) >> 32);
                 byteArray[13] = (byte)((d & 0x0000FF0000000000) >> 40);
                 byteArray[14] = (byte)((d & 0x00FF000000000000) >> 48);
@@ -88,7 +86,7 @@ namespace worker2
                 byteArray[16] = (byte)((d & 0x00000000000000FF));
                 byteArray[17] = (byte)((d & 0x000000000000FF00) >> 8);
                 byteArray[18] = (byte)((d & 0x0000000000FF0000) >> 16);
-                byteArray[19] = (byte)((d & 0x00000000FF000000) >> ELEM_SIZE);
+                byteArray[19] = (byte)((d & 0x00000000FF000000) >> 24);
                 byteArray[20] = (byte)((d & 0x000000FF00000000) >> 32);
                 byteArray[21] = (byte)((d & 0x0000FF0000000000) >> 40);
                 byteArray[22] = (byte)((d & 0x00FF000000000000) >> 48);

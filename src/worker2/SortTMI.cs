@@ -74,7 +74,7 @@ namespace worker2
         /// </summary>
         public void DeleteEqualRepeat(string InFileName) {
             MyFile F = new MyFile(InFileName, FileMode.Open);
-            if (F.fs.Length > 24) //count of 2 records
+            if (F.fs.Length > MyRecord.ELEM_SIZE) //count of 2 records
             {
                 MyFile F_ = new MyFile(InFileName + "_", FileMode.Create);
                 MyRecord R1 = new MyRecord(ref F.br);
@@ -189,7 +189,7 @@ namespace worker2
                         }
                         else {
                             l++;
-                            Right.fs.Position -= 24;
+                            Right.fs.Position -= MyRecord.ELEM_SIZE;
                             r = (long)Right.fs.Position;
                         }
                     }
@@ -202,7 +202,7 @@ namespace worker2
                             }
                             else {
                                 r++;
-                                Left.fs.Position -= 24;
+                                Left.fs.Position -= MyRecord.ELEM_SIZE;
                                 l = (long)Left.fs.Position;
                             }
                         }
@@ -215,7 +215,7 @@ namespace worker2
                                 }
                                 else {
                                     l++;
-                                    Right.fs.Position -= 24;
+                                    Right.fs.Position -= MyRecord.ELEM_SIZE;
                                     r = (long)Right.fs.Position;
                                 }
                             }
@@ -229,7 +229,7 @@ namespace worker2
                                     }
                                     else {
                                         r++;
-                                        Left.fs.Position -= 24;
+                                        Left.fs.Position -= MyRecord.ELEM_SIZE;
                                         l = (long)Left.fs.Position;
                                     }
                                 }
@@ -260,12 +260,12 @@ namespace worker2
             //Открываем файл для считывания
             MyFile Source = new MyFile(SourceFile, FileMode.Open);
             //столько записей помещается в файле
-            MAX_ARR_SIZE = Source.fs.Length / 24;
+            MAX_ARR_SIZE = Source.fs.Length / MyRecord.ELEM_SIZE;
             MyFile F = null;
 
             // Records per chunk are rounded up, so the last chunks may be shorter or empty. For
             // example, 1000 records over 3 files gives 334 records, which is 8016 bytes.
-            FILE_LEN = Convert.ToInt32(Math.Ceiling((double)MAX_ARR_SIZE / MAX_FILES)) * 24; //Длина файла
+            FILE_LEN = Convert.ToInt32(Math.Ceiling((double)MAX_ARR_SIZE / MAX_FILES)) * MyRecord.ELEM_SIZE; //Длина файла
             FileArr bufferFiles = new FileArr();
 
             //Нарезка на файлы и сортировка сразу же
@@ -398,7 +398,7 @@ namespace worker2
         /// </summary>
         public void DeleteValueRepeatWithNoSort(string InFileName) {
             MyFile F = new MyFile(InFileName, FileMode.Open);
-            if (F.fs.Length > 24) //count of 2 records
+            if (F.fs.Length > MyRecord.ELEM_SIZE) //count of 2 records
             {
                 MyFile F_ = new MyFile(InFileName + "_", FileMode.Create);
                 MyRecord R1 = new MyRecord(ref F.br);
@@ -430,7 +430,7 @@ namespace worker2
 
         public void DeleteValueRepeat(string InFileName) {
             MyFile F = new MyFile(InFileName, FileMode.Open);
-            if (F.fs.Length > 24) //count of 2 records
+            if (F.fs.Length > MyRecord.ELEM_SIZE) //count of 2 records
             {
                 MyFile F_ = new MyFile(InFileName + "_", FileMode.Create);
                 MyRecord R1 = new MyRecord(ref F.br);
@@ -534,7 +534,7 @@ namespace worker2
                         }
                         else {
                             l++;
-                            Right.fs.Position -= 24;
+                            Right.fs.Position -= MyRecord.ELEM_SIZE;
                             r = (long)Right.fs.Position;
                         }
                     }
@@ -547,7 +547,7 @@ namespace worker2
                             }
                             else {
                                 r++;
-                                Left.fs.Position -= 24;
+                                Left.fs.Position -= MyRecord.ELEM_SIZE;
                                 l = (long)Left.fs.Position;
                             }
                         }
@@ -561,7 +561,7 @@ namespace worker2
                                 }
                                 else {
                                     l++;
-                                    Right.fs.Position -= 24;
+                                    Right.fs.Position -= MyRecord.ELEM_SIZE;
                                     r = (long)Right.fs.Position;
                                 }
                             }
@@ -575,7 +575,7 @@ namespace worker2
                                     }
                                     else {
                                         r++;
-                                        Left.fs.Position -= 24;
+                                        Left.fs.Position -= MyRecord.ELEM_SIZE;
                                         l = (long)Left.fs.Position;
                                     }
                                 }
@@ -605,10 +605,10 @@ namespace worker2
             //Открываем файл для считывания
             MyFile Source = new MyFile(SourceFile, FileMode.Open);
             //столько записей помещается в файле
-            MAX_ARR_SIZE = Source.fs.Length / 24;
+            MAX_ARR_SIZE = Source.fs.Length / MyRecord.ELEM_SIZE;
             MyFile F = null;
 
-            FILE_LEN = Convert.ToInt32(Math.Ceiling((double)MAX_ARR_SIZE / MAX_FILES)) * 24; //Длина файла
+            FILE_LEN = Convert.ToInt32(Math.Ceiling((double)MAX_ARR_SIZE / MAX_FILES)) * MyRecord.ELEM_SIZE; //Длина файла
             FileArr bufferFiles = new FileArr();
 
             //Нарезка на файлы и сортировка сразу же
@@ -732,7 +732,7 @@ namespace worker2
             var streamLenght = stream.Length;
             // Records per chunk are rounded up. For example, 100 records over 3 files gives 34
             // records, 816 bytes.
-            var packLenght = (int)Math.Ceiling((double)(streamLenght / 24) / NumOfBufFiles) * 24;
+            var packLenght = (int)Math.Ceiling((double)(streamLenght / MyRecord.ELEM_SIZE) / NumOfBufFiles) * MyRecord.ELEM_SIZE;
             var bufferFiles = new List<FileStream>(NumOfBufFiles);
             var packBuffer = new byte[packLenght];
 
@@ -749,7 +749,7 @@ namespace worker2
             stream.Close();
 
             foreach (var fileStream in bufferFiles) {
-                var recordList = new List<MyRecord>(packLenght / 24);
+                var recordList = new List<MyRecord>(packLenght / MyRecord.ELEM_SIZE);
                 var reader = new BinaryReader(fileStream);
                 fileStream.Seek(0, SeekOrigin.Begin);
                 while (fileStream.Position < fileStream.Length) {
@@ -761,7 +761,7 @@ namespace worker2
                 foreach (var rec in recordList) {
                     // Writes over the chunk in place, with the same byte count it had, and rewinds
                     // it for the merge.
-                    fileStream.Write(rec.ToArr(), 0, 24);
+                    fileStream.Write(rec.ToArr(), 0, MyRecord.ELEM_SIZE);
                 }
                 fileStream.Flush();
                 fileStream.Seek(0, SeekOrigin.Begin);
@@ -802,7 +802,7 @@ namespace worker2
                     }
                 }
                 if (minRecord != null) {
-                    outFileSort.Write(minRecord.ToArr(), 0, 24);
+                    outFileSort.Write(minRecord.ToArr(), 0, MyRecord.ELEM_SIZE);
                     minRecord = null;
                     // minFileId equals the array index, because BinFile numbers are assigned as
                     // 0..n-1.
@@ -845,7 +845,7 @@ namespace worker2
                 //Открываем файл для считывания
                 Source = new MyFile(SourceFile, FileMode.Open);
                 //столько записей помещается в файле
-                MAX_ARR_SIZE = Source.fs.Length / 24;
+                MAX_ARR_SIZE = Source.fs.Length / MyRecord.ELEM_SIZE;
             }
             else {
                 Source = new MyFile(SourceFile, FileMode.Create);
@@ -855,7 +855,7 @@ namespace worker2
             MyFile F = null;
             Random r = new Random();
 
-            FILE_LEN = Convert.ToInt32(Math.Ceiling((double)MAX_ARR_SIZE / MAX_FILES)) * 24; //Длина файла
+            FILE_LEN = Convert.ToInt32(Math.Ceiling((double)MAX_ARR_SIZE / MAX_FILES)) * MyRecord.ELEM_SIZE; //Длина файла
 
             //если файл надо создать случайным образом заполнить
             if (args.Length != 2) {
