@@ -28,7 +28,7 @@ namespace worker2
         }
 
 
-        void OpenSBLClick(object sender, EventArgs e)
+        void OpenCSVClick(object sender, EventArgs e)
         {
             Dialog.Filter = "csv|*.csv|all|*.*";
             if (Dialog.ShowDialog() == DialogResult.OK)
@@ -60,7 +60,7 @@ namespace worker2
                 f.ShowDialog(this);
         }
 
-        void Button2Click(object sender, EventArgs e)
+        void OpenSBLClick(object sender, EventArgs e)
         {
             Dialog.Filter = "sbl|*.sbl|all|*.*";
             if (Dialog.ShowDialog() == DialogResult.OK)
@@ -158,7 +158,7 @@ namespace worker2
             this.OpenSBL.TabIndex = 5;
             this.OpenSBL.Text = "Открыть шаблон SBL";
             this.OpenSBL.UseVisualStyleBackColor = true;
-            this.OpenSBL.Click += new System.EventHandler(this.Button2Click);
+            this.OpenSBL.Click += new System.EventHandler(this.OpenSBLClick);
             // 
             // OpenKDR
             // 
@@ -178,7 +178,7 @@ namespace worker2
             this.OpenCSV.TabIndex = 3;
             this.OpenCSV.Text = "Открыть шаблон  CSV";
             this.OpenCSV.UseVisualStyleBackColor = true;
-            this.OpenCSV.Click += new System.EventHandler(this.OpenSBLClick);
+            this.OpenCSV.Click += new System.EventHandler(this.OpenCSVClick);
             // 
             // LOG
             // 
