@@ -14,7 +14,7 @@ namespace worker2
             Num = m.Num;
             // The 32-bit time is THi shifted left 16 plus Data[0], so only Data[1..9] stay as the
             // payload.
-            Time = (UInt32)(((UInt32)m.THi )<< 16) + m.Data[0];
+            Time = ((UInt32)m.THi << 16) + m.Data[0];
             for (Int32 i = 0; i < Data.Length; i++)
             {
                 Data[i] = m.Data[i + 1];

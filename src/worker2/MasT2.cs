@@ -40,7 +40,7 @@ namespace worker2
         public MasT2(BrizMas m)
         {
             Num = m.Num;
-            Time = (UInt32)(((UInt32)m.THi) << 16) + m.Data[0];
+            Time = ((UInt32)m.THi << 16) + m.Data[0];
             for (Int32 i = 0; i < Data.Length; i++)
             {
                 Data[i] = m.Data[i + 1];

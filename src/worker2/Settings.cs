@@ -22,9 +22,9 @@ namespace worker2
         public static string TEMP_DIR = AppDomain.CurrentDomain.BaseDirectory;
         public static int NUM_OF_FILE_BUF = 0;
         /// <summary>
-        /// The value is in megabytes: 10240 means 10 GB.
+        /// The value is in kilobytes: 10240 means 10 MB.
         /// </summary>
-        public static int ALLOWED_MEMORY_SIZE = 10240;  // это число в мегабайтах
+        public static int ALLOWED_MEMORY_SIZE = 10240;  // это число в килобайтах
         public static int DEFAULT_NUM_OF_FILE_BUF = 200;// если требования не позволяют задействовать больше памяти, это число будет указывать количество рекордов
         public static bool SAVE_PROTOCOL_TO_PARAMETER_FILE = false;
         public static int REPORT_PARAM_NAME_ALIGN = 3;
